@@ -1,0 +1,11 @@
+/*
+ * Marks a theme as light or dark.
+ */
+namespace Lyra.Core.Model;
+
+/// <summary>Color mode of a <see cref="ThemeRecord"/>.</summary>
+public enum ColorMode
+{
+    Light,
+    Dark,
+}

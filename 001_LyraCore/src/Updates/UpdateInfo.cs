@@ -1,0 +1,19 @@
+namespace Lyra.Core.Updates;
+
+/// <summary>What an update source reports at <c>api/info</c>.</summary>
+public sealed record UpdateInfo
+{
+    public string Name { get; init; } = "Lyra";
+
+    public string Version { get; init; } = "";
+
+    /// <summary>The file name below <c>download/</c>.</summary>
+    public string File { get; init; } = "";
+
+    public long Bytes { get; init; }
+
+    public string Sha256 { get; init; } = "";
+
+    /// <summary>Release notes by language.</summary>
+    public Dictionary<string, string> Notes { get; init; } = new();
+}
