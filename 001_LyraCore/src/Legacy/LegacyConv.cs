@@ -6,7 +6,6 @@ namespace Lyra.Core.Legacy;
 
 using System.Text;
 using Lyra.Core.Model;
-using Lyra.Core.Util;
 
 public sealed record LegacySong(
     string Id, string NumberText, string Title, string Text, string Remark,

@@ -46,13 +46,6 @@ public sealed record DocLine(IReadOnlyList<Run> Runs, SongImage? Image = null)
     }
 }
 
-/// <summary>What a highlighted range of bracket markup is, for the editor to color.</summary>
-public enum MarkupSpanKind { Bold, Italic, Refrain, Aside, AnchorTag, Tag, SlideTag, ImageTag }
-
-/// <summary>A range of bracket markup plus the kind of span it is. Start and Length are
-/// character positions in the text.</summary>
-public sealed record MarkupSpan(int Start, int Length, MarkupSpanKind Kind);
-
 /// <summary>
 /// Completion for the editor's bracket markup: <c>&lt;</c> opens the tag list, and the
 /// <c>=\"</c> after an image's <c>align</c> or <c>width</c> attribute opens its values.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using Lyra.Core.Backup;
 using Lyra.Core.Settings;
