@@ -8,6 +8,7 @@
  * so these live as long as the window does.
  */
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Themes.Fluent;
 using Avalonia.Markup.Xaml;

@@ -57,7 +57,7 @@ public sealed partial class PresentationState : ObservableObject
 
     [ObservableProperty] public partial Song? Song { get; private set; }
     [ObservableProperty] public partial Theme? Theme { get; private set; }
-    [ObservableProperty] public partial ColorMode Mode { get; set; } = ColorMode.Day;
+    [ObservableProperty] public partial ColorMode Mode { get; set; } = ColorMode.Light;
     /// <summary>
     /// Seitenformat des Ausgabefensters (Breite/Höhe); das Layout rechnet damit.
     /// </summary>
@@ -250,7 +250,7 @@ public sealed partial class PresentationState : ObservableObject
             // Takes the last anchor whose offset is at most one unit below the target, so a target
             // resting exactly on an anchor counts as reaching it.
             for (var i = 0; i < layout.Anchors.Count; i++)
-                if (layout.Anchors[i].Offset <= _targetOffset + 1)
+                if (layout.Anchors[i].Position <= _targetOffset + 1)
                     found = i;
             return found;
         }
@@ -265,7 +265,7 @@ public sealed partial class PresentationState : ObservableObject
         // target already sits on the anchor does it go to the one before.
         var next = direction > 0
             ? under + 1
-            : (layout.Anchors.ElementAtOrDefault(under).Offset < _targetOffset - 1 ? under : under - 1);
+            : (layout.Anchors.ElementAtOrDefault(under).Position < _targetOffset - 1 ? under : under - 1);
         // Clamping stops at the first and last anchors instead of wrapping.
         JumpToAnchor(Math.Clamp(next, 0, layout.Anchors.Count - 1));
     }
@@ -274,7 +274,7 @@ public sealed partial class PresentationState : ObservableObject
     {
         var layout = Layout;
         if (layout is null || index < 0 || index >= layout.Anchors.Count) return;
-        ScrollTo(layout.Anchors[index].Offset);
+        ScrollTo(layout.Anchors[index].Position);
     }
 
     public void ShowNeighbor(int direction, bool splash = false, double splashSeconds = 2)

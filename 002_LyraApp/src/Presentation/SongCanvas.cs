@@ -147,7 +147,7 @@ public sealed class SongCanvas : Control
                 // Offset scrolls every line up together.
                 var y = layoutResult.TextArea.Y - Offset;
                 var accent = SongLayoutEngine.Brush(colors.Accent);
-                var bars = theme.RefrainStyle is RefrainStyle.Bar or RefrainStyle.All;
+                var bars = theme.RefrainStyle is RefrainStyle.AccentBar or RefrainStyle.BoldAndBar;
                 foreach (var line in layoutResult.Lines)
                 {
                     var top = y + line.Top;

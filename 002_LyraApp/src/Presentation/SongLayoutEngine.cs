@@ -79,7 +79,7 @@ public static class SongLayoutEngine
         // Title band. With the setting off it collapses to zero, so the text takes the whole area.
         TextLayout? title = null, number = null;
         var band = new Rect(0, 0, width, 0);
-        if (theme.TitleMode != TitleMode.Off)
+        if (theme.TitleMode != TitleMode.None)
         {
             var family = FontOf(string.IsNullOrWhiteSpace(theme.TitleFontFamily) ? theme.FontFamily : theme.TitleFontFamily);
             var titleBrush = Brush(colors.TitleText);
@@ -87,7 +87,7 @@ public static class SongLayoutEngine
             // The band is 2.1 font sizes tall, so a 40 px title gives an 84 px band.
             var height = size * 2.1;
             var numberWidth = 0.0;
-            if (theme.TitleMode == TitleMode.WithNumber)
+            if (theme.TitleMode == TitleMode.NumberAndTitle)
             {
                 var digits = (song.Number).ToString();
                 number = Simple(digits, new Typeface(family, weight: FontWeight.SemiBold, stretch: FontStretch.Normal), size, titleBrush, double.PositiveInfinity);
@@ -115,7 +115,7 @@ public static class SongLayoutEngine
         var laid = new List<LaidOutLine>();
         var anchors = new List<(Anchor, double)>();
         // One refrain indent shared by the whole page.
-        var refrainIndent = theme.RefrainStyle is RefrainStyle.Indent or RefrainStyle.Italic
+        var refrainIndent = theme.RefrainStyle is RefrainStyle.AccentBar or RefrainStyle.BoldAndBar
             ? size2 * 0.6
             : 0.0;
 
@@ -204,7 +204,7 @@ public static class SongLayoutEngine
     {
         var text = new StringBuilder();
         var runs = new List<ValueSpan<TextRunProperties>>();
-        var refrainIsBoldItalic = theme.RefrainStyle is RefrainStyle.Bold or RefrainStyle.Italic;
+        var refrainIsBoldItalic = theme.RefrainStyle is RefrainStyle.Bold or RefrainStyle.BoldAndBar;
 
         // Anchor runs and empty runs add no text, so span offsets count only characters that are
         // actually drawn.

@@ -8,6 +8,7 @@
  */
 namespace Lyra.App.Services;
 
+using System.IO.Compression;
 using System.Linq;
 using Avalonia.Threading;
 using Lyra.Core;

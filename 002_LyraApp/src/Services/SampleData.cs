@@ -37,7 +37,7 @@ public static class SampleData
         var evening = SongList.Create("Beispiel-Gottesdienst", [songs[1].Id, songs[2].Id, songs[9].Id, songs[3].Id]);
         // The plain list above takes songs at index 1, 2, 9 and 3 in that order, so the resource
         // must hold at least ten songs or Load throws.
-        var english = SongList.CreateSearch("Englische Lieder", "#englisch", withDescendants: false);
+        var english = SongList.CreateSearch("Englische Lieder", "#englisch", titleOnly: false);
 
         return new SeedData { Songs = songs, Lists = [evening, english] };
     }

@@ -217,7 +217,7 @@ public sealed partial class ListsViewModel : ObservableObject
         {
             // Position is the index among the displayed songs; add, remove and move use it as the
             // index into SongIds.
-            Items.Add(new SongItem(song, "", HitKind.None, pos));
+            Items.Add(new SongItem(song, "", HitKind.Text, pos));
         }
 
         SelectedItem = keep is int p && p < Items.Count ? Items[p] : Items.FirstOrDefault();

@@ -11,6 +11,6 @@ public sealed record SongItem(Song Song, string Snippet, HitKind Kind = HitKind.
 {
     public int Number => Song.Number;
     public string Title => Song.Title;
-    public bool IsNumberHit => Kind == HitKind.Number;
+    public bool IsNumberHit => Kind is HitKind.ExactNumber or HitKind.NumberPrefix;
     public bool HasSnippet => Snippet.Length > 0;
 }

@@ -74,12 +74,12 @@ public sealed partial class CrashWindow : Window
         var file = CurrentFile();
         var result = MailService.SendWithAttachment(to,
             Loc.F("crash.mailSubject", Program.Version), Loc.T("crash.mailBody"), file);
-        if (result == MailService.Result.Submitted)
+        if (result == MailService.Result.MailOpened)
         {
             Close();
             return;
         }
-        // Any result other than Submitted keeps the window open and shows a note.
+        // Any result other than MailOpened keeps the window open and shows a note.
         Status.Text = Loc.T(result == MailService.Result.FallbackOpened ? "crash.fallback" : "crash.failed");
         Status.IsVisible = true;
     }

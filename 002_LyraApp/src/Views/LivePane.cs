@@ -40,14 +40,6 @@ namespace Lyra.App.Views
         internal StackPanel ControlsPanel;
 
         /// <summary>
-        /// Everything is built here, so all the fields above are set once the constructor returns.
-        /// </summary>
-        public LivePane()
-        {
-            InitializeComponent();
-        }
-
-        /// <summary>
         /// Rows come from each builder's Grid.SetRow: header 0 (no row set, so the default),
         /// preview 1, song info 2, jump box 3 and controls 4, the last taking the leftover height
         /// through the star row. The name scope is filled while building, attached to the pane, and
@@ -713,6 +705,55 @@ namespace Lyra.App.Views
         private static Binding Bound(string path)
         {
             return new Binding(path);
+        }
+
+        private static Panel BuildSlidesPanel() => new WrapPanel();
+
+        private static Panel BuildAnchorsPanel() => new StackPanel { Spacing = 2 };
+
+        /// <summary>Slide chip: the slide's name; a click shows that slide.</summary>
+        private static Control BuildSlideButton(SlideButton b, INameScope _)
+        {
+            var button = new Button
+            {
+                Classes = { "chip" },
+                Margin = new Thickness(0, 0, 6, 6),
+                [!Button.CommandProperty] = new Binding("DataContext.ShowSlideCommand")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+                },
+                CommandParameter = b,
+                Content = new TextBlock { Text = b.Label, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 160 },
+            };
+            // Adds or removes the "current" class as the item's IsCurrent value changes.
+            button.BindClass("current", new Binding(nameof(PlaceButton.IsCurrent)), null!);
+            return button;
+        }
+
+        /// <summary>Anchor row: the key hint, then the anchor's name; a click jumps there.</summary>
+        private static Control BuildAnchorButton(AnchorButton b, INameScope _)
+        {
+            var button = new Button
+            {
+                Classes = { "anchorRow" },
+                [!Button.CommandProperty] = new Binding("DataContext.JumpToCommand")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+                },
+                CommandParameter = b,
+                Content = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal, Spacing = 8,
+                    Children =
+                    {
+                        new TextBlock { Text = b.Key, Classes = { "keySign" }, MinWidth = 12 },
+                        new TextBlock { Text = b.Name, TextTrimming = TextTrimming.CharacterEllipsis },
+                    }
+                },
+            };
+            Services.KeyHints.SetKeys(button, b.Key);
+            button.BindClass("current", new Binding(nameof(PlaceButton.IsCurrent)), null!);
+            return button;
         }
     }
 }

@@ -66,25 +66,25 @@ public sealed class MarkupColorizer : DocumentColorizingTransformer
             case MarkupSpanKind.Tag:
                 properties.SetForegroundBrush(tag);
                 break;
-            case MarkupSpanKind.Anchor:
+            case MarkupSpanKind.AnchorTag:
                 properties.SetForegroundBrush(anchor);
                 // Each new typeface keeps the family and resets the stretch to Normal.
                 properties.SetTypeface(new Typeface(typeface.FontFamily, typeface.Style, FontWeight.SemiBold, FontStretch.Normal));
                 break;
-            case MarkupSpanKind.Ref:
+            case MarkupSpanKind.SlideTag:
                 properties.SetForegroundBrush(refrain);
                 properties.SetTypeface(new Typeface(typeface.FontFamily, typeface.Style, FontWeight.Bold, FontStretch.Normal));
                 break;
-            case MarkupSpanKind.Img:
+            case MarkupSpanKind.ImageTag:
                 properties.SetForegroundBrush(image);
                 break;
-            case MarkupSpanKind.Heading:
+            case MarkupSpanKind.Bold:
                 properties.SetTypeface(new Typeface(typeface.FontFamily, typeface.Style, FontWeight.Bold, FontStretch.Normal));
                 break;
-            case MarkupSpanKind.Emphasis:
+            case MarkupSpanKind.Italic:
                 properties.SetTypeface(new Typeface(typeface.FontFamily, FontStyle.Italic, typeface.Weight, FontStretch.Normal));
                 break;
-            case MarkupSpanKind.ChorusMark:
+            case MarkupSpanKind.Refrain:
                 properties.SetForegroundBrush(refrain);
                 break;
             case MarkupSpanKind.Aside:
