@@ -1,5 +1,5 @@
 /*
- * Keeps one running copy per user. The first start takes a named mutex and listens on a named
+ * Keeps one running copy per user (per settings folder). The first start takes a named mutex and listens on a named
  * pipe; a second start finds the mutex taken, knocks on the pipe and ends, and the first copy
  * raises ActivationRequested (on the pipe's thread).
  */
@@ -9,7 +9,8 @@ namespace Lyra.App.Services;
 
 public static class SingleInstance
 {
-    private static readonly string Name = "Lyra.SingleInstance." + Environment.UserName;
+    private static readonly string Name = "Lyra.SingleInstance." +
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Lyra.Core.LyraPaths.SettingsFile)))[..16];
 
     public static event EventHandler? ActivationRequested;
 
