@@ -207,20 +207,24 @@ public sealed partial class ListsViewModel : ObservableObject
 
     private void LoadItems()
     {
-        // Selection is kept by position, not by song: if item 3 was selected and the list now has
-        // 2 songs, the first item is selected.
+        // Selection is kept by position, not by song: if the item at position 3 was selected and
+        // the list now has 2 songs, the first item is selected.
         var keep = SelectedItem?.Position;
 
         Items.Clear();
-        var all = CurrentSongs();
-        foreach (var (song, pos) in all.Select((s, i) => (s, i)))
+        // In a song list, Position is the index into SongIds, which add, remove and move use; a
+        // song missing from the store keeps its index but gets no item. Elsewhere it is the index
+        // among the displayed songs.
+        var all = SelectedEntry?.List is { IsSearch: false } entry
+            && _host.Store.Lists.FirstOrDefault(l => l.Id == entry.Id) is { } list
+            ? list.SongIds.Select((id, i) => (Song: _host.Store.FindSong(id), i))
+            : CurrentSongs().Select((s, i) => ((Song?)s, i));
+        foreach (var (song, pos) in all)
         {
-            // Position is the index among the displayed songs; add, remove and move use it as the
-            // index into SongIds.
-            Items.Add(new SongItem(song, "", HitKind.Text, pos));
+            if (song is not null) Items.Add(new SongItem(song, "", HitKind.Text, pos));
         }
 
-        SelectedItem = keep is int p && p < Items.Count ? Items[p] : Items.FirstOrDefault();
+        SelectedItem = Items.FirstOrDefault(i => i.Position == keep) ?? Items.FirstOrDefault();
         OnPropertyChanged(nameof(HasItems));
         OnPropertyChanged(nameof(CountLabel));
     }
@@ -344,8 +348,8 @@ public sealed partial class ListsViewModel : ObservableObject
         var at = SelectedItem is { Position: >= 0 } selected ? selected.Position + 1 : ids.Count;
         ids.Insert(Math.Min(at, ids.Count), song.Id);
         _host.Store.SaveList(list with { SongIds = ids });
-        // Selects the new song by its insert index in Items as it stands after the save.
-        SelectedItem = Items.ElementAtOrDefault(at);
+        // Selects the new song by its insert index as Items stand after the save.
+        SelectedItem = Items.FirstOrDefault(i => i.Position == at);
     }
 
     /// <summary>Appends a song to the end of the given song list.</summary>
@@ -384,17 +388,18 @@ public sealed partial class ListsViewModel : ObservableObject
         }
         var list = _host.Store.Lists.First(l => l.Id == entry.Id);
         var ids = list.SongIds.ToList();
-        // direction is -1 or 1; moving the first song up (to -1) or the last song down (to Count)
-        // does nothing.
-        var to = selected.Position + direction;
-        if (to < 0 || to >= ids.Count)
+        // direction is -1 or 1; the song swaps places with its shown neighbour, and moving the
+        // first song up or the last song down does nothing.
+        var index = Items.IndexOf(selected) + direction;
+        if (index < 0 || index >= Items.Count)
         {
             return;
         }
+        var to = Items[index].Position;
         (ids[selected.Position], ids[to]) = (ids[to], ids[selected.Position]);
         _host.Store.SaveList(list with { SongIds = ids });
         // Selection follows the moved song to its new index.
-        SelectedItem = Items.ElementAtOrDefault(to);
+        SelectedItem = Items.FirstOrDefault(i => i.Position == to);
     }
 
     partial void OnFilterChanged(string value) => ApplyFilter();
