@@ -20,14 +20,17 @@ public sealed record Song
     /// </summary>
     public required string Title { get; init; }
 
+    // Text, Remark and Tags have setters, not init: the JSON source generator would give an
+    // init-only member that a hand-written or older songs.json leaves out null, not "" or [].
+
     /// <summary>Part headers, blank lines, comments, and interlude lines as written.</summary>
-    public string Text { get; init; } = "";
+    public string Text { get; set; } = "";
 
     /// <summary>Free-form notes that travel with the song.</summary>
-    public string Remark { get; init; } = "";
+    public string Remark { get; set; } = "";
 
     /// <summary>The song's tags.</summary>
-    public IReadOnlyList<string> Tags { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> Tags { get; set; } = Array.Empty<string>();
 
     /// <summary>The song's own theme; when unset the song shows in the default.</summary>
     public Guid? ThemeId { get; init; }

@@ -9,33 +9,35 @@ using Lyra.Core.Storage;
 
 namespace Lyra.Core.Settings;
 
-/// <summary>App settings. Immutable record; serialization is plain JSON properties.</summary>
+/// <summary>App settings; serialization is plain JSON properties. The setters are public because
+/// the JSON source generator gives init-only members missing from the file default(T) rather than
+/// their initial values; the app still changes settings through with-expressions.</summary>
 public sealed record AppSettings {
-    public string Language { get; init; } = "";
+    public string Language { get; set; } = "";
     /// <summary>Light, Dark, or following the OS theme.</summary>
-    public AppThemeMode AppTheme { get; init; } = AppThemeMode.Dark;
-    public ColorMode PresentationMode { get; init; } = ColorMode.Dark;
+    public AppThemeMode AppTheme { get; set; } = AppThemeMode.Dark;
+    public ColorMode PresentationMode { get; set; } = ColorMode.Dark;
     /// <summary>Empty means the default data folder.</summary>
-    public string DataFolder { get; init; } = "";
+    public string DataFolder { get; set; } = "";
     /// <summary>Empty means the default backup folder.</summary>
-    public string BackupFolder { get; init; } = "";
-    public string PresentationScreen { get; init; } = "";
-    public bool ReversePageKeys { get; init; }
-    public bool ShowNumberSplash { get; init; }
-    public double NumberSplashSeconds { get; init; } = 2.0;
+    public string BackupFolder { get; set; } = "";
+    public string PresentationScreen { get; set; } = "";
+    public bool ReversePageKeys { get; set; }
+    public bool ShowNumberSplash { get; set; }
+    public double NumberSplashSeconds { get; set; } = 2.0;
     /// <summary>Empty means the built-in default feed.</summary>
-    public string UpdateSource { get; init; } = "";
+    public string UpdateSource { get; set; } = "";
     /// <summary>Check the update feed on launch.</summary>
-    public bool CheckForUpdates { get; init; } = true;
-    public string CrashMailAddress { get; init; } = "";
-    public string WindowPlacement { get; init; } = "";
-    public string ProjectorWindowPlacement { get; init; } = "";
+    public bool CheckForUpdates { get; set; } = true;
+    public string CrashMailAddress { get; set; } = "";
+    public string WindowPlacement { get; set; } = "";
+    public string ProjectorWindowPlacement { get; set; } = "";
     /// <summary>
     /// Column widths default to 330 and 400; a change is kept by building a modified copy with a
     /// with-expression and passing it to Save.
     /// </summary>
-    public double LeftColumnWidth { get; init; } = 330;
-    public double LiveColumnWidth { get; init; } = 400;
+    public double LeftColumnWidth { get; set; } = 330;
+    public double LiveColumnWidth { get; set; } = 400;
 }
 
 /// <summary>Loads and saves <see cref="AppSettings"/> from one JSON file.</summary>

@@ -36,7 +36,9 @@ public static class DataMigrations
         int targetVersion = CurrentVersion)
     {
         steps ??= Steps;
-        DataInfo info = LyraJson.Deserialize<DataInfo>(File.ReadAllText(folder.InfoFile))!;
+        // A damaged info file blocks the open as InvalidDataException, like the other data files.
+        DataInfo info = LyraStore.ReadFile<DataInfo?>(folder.InfoFile, null)
+            ?? throw new FileNotFoundException("The data folder has no lyra.json.", folder.InfoFile);
         int from = info.DataVersion;
 
         // Newer data throws before any backup or write, and equal versions return without a
