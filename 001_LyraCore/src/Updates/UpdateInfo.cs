@@ -14,6 +14,7 @@ public sealed record UpdateInfo
 
     public string Sha256 { get; init; } = "";
 
-    /// <summary>Release notes by language.</summary>
-    public Dictionary<string, string> Notes { get; init; } = new();
+    /// <summary>Release notes by language. A setter, not init: the JSON source generator would give
+    /// a reply without notes null here.</summary>
+    public Dictionary<string, string> Notes { get; set; } = new();
 }
