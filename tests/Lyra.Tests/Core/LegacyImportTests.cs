@@ -59,7 +59,7 @@ public class LegacyImportTests : TempFolder
     }
 
     [Fact]
-    public void Merge_keeps_the_store_and_skips_taken_numbers()
+    public void Merge_keeps_the_store_and_skips_taken_numbers_and_a_folder_without_songs_is_refused()
     {
         var store = Store();
         store.SaveSong(Song.Create(2, "Mine"));
@@ -70,5 +70,6 @@ public class LegacyImportTests : TempFolder
         Assert.Contains(report.Warnings, w => w.StartsWith("Song 2 \"Zwei\""));
         Assert.Equal(["Mine", "Großer Gott"], Store().Songs.Select(s => s.Title));
         Assert.Equal([store.Songs[1].Id], store.Lists.Single().SongIds);
+        Assert.Throws<FileNotFoundException>(() => LegacyImport.Run(PathOf("none"), store, ImportMode.Merge, false));
     }
 }

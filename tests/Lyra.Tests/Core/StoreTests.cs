@@ -68,13 +68,42 @@ public class StoreTests : TempFolder
     }
 
     [Theory]
-    [InlineData("songs.json")]
-    [InlineData("lyra.json")]
-    public void A_damaged_data_file_stops_the_open_as_invalid_data(string file)
+    [InlineData("songs.json", "{ \"songs\": [ {", typeof(InvalidDataException))]
+    [InlineData("lyra.json", "{ \"dataVersion\": ", typeof(InvalidDataException))]
+    [InlineData("lyra.json", null, typeof(InvalidDataException))]
+    [InlineData("lyra.json", "{ \"dataVersion\": 2 }", typeof(DataTooNewException))]
+    public void Open_refuses_a_damaged_foreign_or_newer_folder(string file, string? text, Type error)
     {
-        var folder = Open().Folder;
-        File.WriteAllText(Path.Combine(folder.Root, file), "{ \"songs\": [ {");
-        Assert.Throws<InvalidDataException>(Open);
+        var path = Path.Combine(Open().Folder.Root, file);
+        if (text is null) File.Delete(path);
+        else File.WriteAllText(path, text);
+        Assert.Throws(error, Open);
+    }
+
+    [Fact]
+    public void The_first_change_of_each_day_makes_a_backup()
+    {
+        var now = new DateTimeOffset(2024, 5, 1, 10, 0, 0, TimeSpan.Zero).ToLocalTime();
+        var store = LyraStore.Open(PathOf("data"), "1.0.0", clock: () => now);
+        store.SaveSong(Song.Create(1, "One"));
+        store.SaveSong(Song.Create(2, "Two"));
+        now = now.AddDays(1);
+        store.SaveSong(Song.Create(3, "Three"));
+
+        Assert.Equal([2, 0], BackupService.List(store.Folder.BackupsDir).Select(b => b.Manifest.Counts.Songs));
+    }
+
+    [Fact]
+    public void Built_in_and_default_themes_stay_and_songs_of_a_deleted_theme_fall_back_to_the_default()
+    {
+        var store = Open();
+        var mine = store.SaveTheme(BuiltInThemes.Night with { Id = Guid.NewGuid(), Name = "Mine" });
+        var song = store.SaveSong(Song.Create(1, "Styled") with { ThemeId = mine.Id });
+
+        Assert.False(store.DeleteTheme(BuiltInThemes.PaperId));
+        Assert.False(store.DeleteTheme(store.DefaultThemeId));
+        Assert.True(store.DeleteTheme(mine.Id));
+        Assert.Equal(store.DefaultTheme, store.ThemeFor(Open().FindSong(song.Id)));
     }
 
     [Fact]
