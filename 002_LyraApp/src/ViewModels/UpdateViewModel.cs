@@ -49,7 +49,7 @@ public sealed partial class UpdateViewModel(UpdateService service) : ObservableO
         try
         {
             var offer = await service.CheckAsync(true);
-            if (service.Source is null) CheckResult = Loc.T("update.noSource");
+            if (service.Source is null) CheckResult = Loc.T("settings.update.noSource");
             else if (offer is null) CheckResult = Loc.T("update.upToDate");
             else
             {
@@ -65,6 +65,7 @@ public sealed partial class UpdateViewModel(UpdateService service) : ObservableO
     {
         if (Offer is not { } offer || IsBusy) return;
         IsBusy = true;
+        Message = Loc.T("update.downloading");
         try
         {
             await service.InstallAsync(offer, new Progress<double>(p => Progress = p));
