@@ -51,13 +51,13 @@ public sealed class UpdateService(AppHost host)
     public async Task InstallAsync(UpdateOffer offer, IProgress<double> progress)
     {
         var target = Environment.ProcessPath ?? throw new InvalidOperationException("The program's file is unknown.");
-        // Run as "dotnet Lyra.dll" the process is the dotnet host, which must not be replaced.
-        if (Path.GetFileNameWithoutExtension(target) == "dotnet")
-            throw new InvalidOperationException("Only the published program can update itself.");
         var download = Path.Combine(Path.GetTempPath(), "Lyra-" + offer.Version + "-" + offer.Info.File);
         await new UpdateClient(Http).DownloadAsync(offer, download, progress);
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(download, File.GetUnixFileMode(target));
+        // Run as "dotnet Lyra.dll" the process is the dotnet host, which must not be replaced.
+        if (Path.GetFileNameWithoutExtension(target) == "dotnet")
+            throw new InvalidOperationException("Only the published program can update itself.");
         Directory.CreateDirectory(LyraPaths.LogsDir);
         var script = Path.Combine(Path.GetTempPath(), "Lyra-update.ps1");
         await File.WriteAllTextAsync(script,
