@@ -1,8 +1,8 @@
 /*
  * The update banner and the check on the help page. ShowOffer shows a newer version with its
  * notes; Install downloads it with progress and hands over to the install script; Dismiss hides
- * the banner. ShowError reports a failed earlier install. Check asks the source on demand and
- * writes what it found into CheckResult.
+ * the banner. ShowError reports a failed install, an earlier one or this one, beside the offer.
+ * Check asks the source on demand and writes what it found into CheckResult.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -17,6 +17,7 @@ public sealed partial class UpdateViewModel(UpdateService service) : ObservableO
     [ObservableProperty] public partial UpdateOffer? Offer { get; private set; }
     [ObservableProperty] public partial string Message { get; private set; } = "";
     [ObservableProperty] public partial string Notes { get; private set; } = "";
+    [ObservableProperty] public partial string Error { get; private set; } = "";
     [ObservableProperty] public partial bool IsVisible { get; private set; }
     [ObservableProperty] public partial bool IsBusy { get; private set; }
     [ObservableProperty] public partial double Progress { get; private set; }
@@ -34,11 +35,10 @@ public sealed partial class UpdateViewModel(UpdateService service) : ObservableO
         IsVisible = true;
     }
 
+    /// <summary>A failed install, shown beside an offer that may come after it.</summary>
     public void ShowError(string error)
     {
-        Offer = null;
-        Message = Loc.F("update.failed", error);
-        Notes = "";
+        Error = Loc.F("update.failed", error);
         IsVisible = true;
     }
 
@@ -66,6 +66,7 @@ public sealed partial class UpdateViewModel(UpdateService service) : ObservableO
         if (Offer is not { } offer || IsBusy) return;
         IsBusy = true;
         Message = Loc.T("update.downloading");
+        Error = "";
         try
         {
             await service.InstallAsync(offer, new Progress<double>(p => Progress = p));
@@ -73,6 +74,7 @@ public sealed partial class UpdateViewModel(UpdateService service) : ObservableO
         catch (Exception e)
         {
             Log.Error("Update failed.", e);
+            ShowOffer(offer);
             ShowError(e.Message);
         }
         finally { IsBusy = false; }

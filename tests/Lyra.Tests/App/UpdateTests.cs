@@ -51,8 +51,8 @@ public class UpdateTests
         Assert.Equal(("Lyra 2.0.0 is available", "New", true), (update.CheckResult, update.Notes, update.HasOffer));
 
         await update.InstallCommand.ExecuteAsync(null);
-        Assert.Contains("SHA-256", update.Message);
-        Assert.False(update.HasOffer || update.IsBusy);
+        Assert.Contains("SHA-256", update.Error);
+        Assert.Equal(("Lyra 2.0.0 is available", true, false), (update.Message, update.HasOffer, update.IsBusy));
     }
 
     [Fact]
