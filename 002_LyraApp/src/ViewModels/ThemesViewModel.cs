@@ -25,7 +25,7 @@ namespace Lyra.App.ViewModels
         /// Takes a message and an optional undo action; SetImage passes null when there is nothing
         /// to undo.
         /// </summary>
-        private readonly Action<string, Action> _toast;
+        private readonly Action<string, Action?> _toast;
 
         /// <summary>
         /// True only while Load writes the fields one by one, so the Changed handler each write
@@ -101,7 +101,7 @@ namespace Lyra.App.ViewModels
 
         private static Song SampleSong() => Song.Create(1, Loc.T("themes.sample.title"), Loc.T("themes.sample.text"));
 
-        public ThemesViewModel(AppHost host, Action<string, Action> toast)
+        public ThemesViewModel(AppHost host, Action<string, Action?> toast)
         {
             _host = host;
             _toast = toast;
