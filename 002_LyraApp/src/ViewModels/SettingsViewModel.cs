@@ -66,6 +66,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string Version => _host.Version;
     public string SongCount => Loc.F("settings.counts", _host.Store.Songs.Count, _host.Store.Themes.Count, _host.Store.Lists.Count);
     public bool HasBackupFolder => BackupFolder.Length > 0;
+    /// <summary>The chosen backup folder; none chosen means the store's own one, where it makes its daily backups.</summary>
+    public string BackupDir => HasBackupFolder ? BackupFolder : LyraPaths.Display(_host.Store.Folder.BackupsDir);
     public string EffectiveUpdateSource =>
         UpdateClient.ResolveSource(UpdateSource, LyraPaths.SourceFile) ?? Loc.T("settings.update.noSource");
 
@@ -188,6 +190,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         Save();
         OnPropertyChanged(nameof(HasBackupFolder));
+        OnPropertyChanged(nameof(BackupDir));
         RefreshBackups();
     }
 
@@ -195,18 +198,16 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void RefreshBackups()
     {
         Backups.Clear();
-        if (BackupFolder.Length == 0) return;
-        foreach (var b in BackupService.List(BackupFolder)) Backups.Add(new BackupEntry(b));
+        foreach (var b in BackupService.List(BackupDir)) Backups.Add(new BackupEntry(b));
         SelectedBackup = Backups.FirstOrDefault();
     }
 
     [RelayCommand]
     private void BackupNow()
     {
-        if (BackupFolder.Length == 0) return;
         try
         {
-            var path = BackupService.Create(_host.Store.Folder, BackupFolder, _host.Version, "manual");
+            var path = BackupService.Create(_host.Store.Folder, BackupDir, _host.Version, "manual");
             ActionTrail.Add("Settings: backup");
             RefreshBackups();
             _toast(Loc.F("settings.backup.done", Path.GetFileName(path)), null);
@@ -245,13 +246,23 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     /// <summary>
     /// Reloads the host so the store reads from the new folder. Load is not called, so the other
-    /// properties keep their current values.
+    /// properties keep their current values. A folder that cannot be used is reported and the
+    /// setting goes back to the folder in use.
     /// </summary>
     public void SetDataFolder(string folder)
     {
+        var old = _host.Settings.DataFolder;
         _host.UpdateSettings(s => s with { DataFolder = folder });
-        _host.Reload();
+        try { _host.Reload(); }
+        catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or DataTooNewException)
+        {
+            _host.UpdateSettings(s => s with { DataFolder = old });
+            _toast(Loc.F("settings.changeFolder.error", ex.Message), null);
+            return;
+        }
         OnPropertyChanged(nameof(DataFolder));
         OnPropertyChanged(nameof(SongCount));
+        OnPropertyChanged(nameof(BackupDir));
+        RefreshBackups();
     }
 }

@@ -99,8 +99,7 @@ public partial class SettingsView : UserControl
 
     private void OnOpenBackupFolder(object? sender, RoutedEventArgs e)
     {
-        var vm = Vm;
-        if (vm?.HasBackupFolder == true) OpenFolder(vm.BackupFolder);
+        if (Vm is { } vm) OpenFolder(vm.BackupDir);
     }
 
     /// <summary>Open the diagnostic log in a small read-only window (newest last).</summary>
