@@ -38,7 +38,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         _host = host;
         _toast = toast;
-        Loc.Instance.LanguageChanged += (_, _) => BuildChoices();
+        // The backup rows are rebuilt too, as their dates and summaries are in the UI language.
+        Loc.Instance.LanguageChanged += (_, _) => { BuildChoices(); RefreshBackups(); };
         // BuildChoices must run before Load, because Load looks up the stored values among the
         // items in these lists.
         BuildChoices();

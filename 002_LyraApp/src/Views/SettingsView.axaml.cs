@@ -35,6 +35,8 @@ public partial class SettingsView : UserControl
 
         // Fill the screen list once the control is shown, then on user refresh.
         AttachedToVisualTree += (_, _) => LoadScreens();
+        // The "auto" entry is a text in the UI language.
+        Loc.Instance.LanguageChanged += (_, _) => LoadScreens();
 
         ScreenBox.SelectionChanged += (_, _) =>
         {
