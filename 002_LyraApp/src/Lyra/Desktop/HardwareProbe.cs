@@ -34,13 +34,13 @@ namespace Lyra.Desktop
         {
             if (value == null || !HardwareShare.IsFinite(value.Value))
                 return new HardwareReading(id, null, null, Availability.Unavailable, unavailableReason ?? "not reported by Windows");
-            return new HardwareReading(id, value.Value, null, Availability.Available, null);
+            return new HardwareReading(id, value.Value, null, Availability.Supported, null);
         }
 
         private static HardwareReading Text(string id, string value, string unavailableReason = null)
         {
             if (string.IsNullOrWhiteSpace(value)) return new HardwareReading(id, null, null, Availability.Unavailable, unavailableReason ?? "not reported");
-            return new HardwareReading(id, null, value, Availability.Available, null);
+            return new HardwareReading(id, null, value, Availability.Supported, null);
         }
 
         private static double? Num(ManagementBaseObject o, string prop)

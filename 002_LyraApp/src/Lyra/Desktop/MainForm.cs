@@ -225,8 +225,8 @@ public sealed class MainForm : Forms.Form {
       core.NavigationStarting += (_, e) => { if (!WebMessageGate.IsTrustedOrigin(OriginOf(e.Uri))) { e.Cancel = true; OpenExternal(e.Uri); } };
       core.NewWindowRequested += (_, e) => { e.Handled = true; if (WebMessageGate.IsTrustedOrigin(OriginOf(e.Uri))) core.Navigate(e.Uri); else OpenExternal(e.Uri); };
       core.WebMessageReceived += OnWebMessage;
-      core.Navigate("https://sanctuary.example/");
-      SetStatus("Sanctuary (online) loaded from https://sanctuary.example. Local Ollama is only used in the Local view.");
+      core.Navigate(settings.Sanctuary);
+      SetStatus($"Sanctuary (online) loaded from {settings.Sanctuary} Local Ollama is only used in the Local view.");
     } catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) {
       SetStatus("Microsoft Edge WebView2 Runtime is missing. Install it from Microsoft, then reopen Lyra. Local view still works.");
       web.Visible = false; local.Visible = true;
@@ -258,7 +258,7 @@ public sealed class MainForm : Forms.Form {
       http.DefaultRequestHeaders.UserAgent.ParseAdd("Lyra-Desktop/1.3.0");
       http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", secret);
       shareState.Text = "Reading hardware (read-only)…";
-      var resp = await http.PostAsync("https://sanctuary.example/api/public/dell-sync", new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json"));
+      var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json"));
       if (resp.StatusCode == System.Net.HttpStatusCode.OK) {
         lastShareUtc = DateTime.UtcNow;
         var accepted = HardwareShare.AcceptedFromResponse(await resp.Content.ReadAsStringAsync());
@@ -395,7 +395,7 @@ public sealed class MainForm : Forms.Form {
       var offset = 0; int received = 0, added = 0, unchanged = 0, quarantined = 0, suppressed = 0, skippedRef = 0, provUnknown = 0; string note = ""; int pages = 0;
       while (pages < 500) {
         var body = System.Text.Json.JsonSerializer.Serialize(new { action = "pull_all", offset });
-        var resp = await http.PostAsync("https://sanctuary.example/api/public/dell-sync", new NetHttp.StringContent(body, Encoding.UTF8, "application/json"));
+        var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new NetHttp.StringContent(body, Encoding.UTF8, "application/json"));
         if (resp.StatusCode != System.Net.HttpStatusCode.OK) { LogSync(pages == 0 ? $"Not pulled: bridge answered {(int)resp.StatusCode}. Nothing changed. Credential not shown." : $"Stopped after {received} records: bridge answered {(int)resp.StatusCode}. Everything already saved is kept."); if (pages == 0) return; break; }
         var text = await resp.Content.ReadAsStringAsync();
         var memories = MemoryMirror.ParseBridge(text, out int servedCount);
@@ -419,8 +419,8 @@ public sealed class MainForm : Forms.Form {
   // ---- Update ------------------------------------------------------------
   private async Task CheckUpdateAsync() {
     try {
-      var manifestBytes = await http.GetByteArrayAsync("https://sanctuary.example/downloads/lyra-release.json");
-      var sigBytes = System.Convert.FromBase64String((await http.GetStringAsync("https://sanctuary.example/downloads/lyra-release.json.sig")).Trim());
+      var manifestBytes = await http.GetByteArrayAsync(settings.Sanctuary + "downloads/lyra-release.json");
+      var sigBytes = System.Convert.FromBase64String((await http.GetStringAsync(settings.Sanctuary + "downloads/lyra-release.json.sig")).Trim());
       var info = ReleaseManifest.Verify(manifestBytes, sigBytes);
       if (ReleaseManifest.CompareVersions(info.Version, "1.3.0") <= 0) { Forms.MessageBox.Show("Lyra is up to date (v1.3.0).", "Update"); return; }
       if (Forms.MessageBox.Show($"Signed update v{info.Version} ({info.Channel}) is available.\n\n{info.Notes}\n\nDownload, verify and open its installer? Your current version stays installed for rollback, and D:\\Lyra is not touched.", "Update", Forms.MessageBoxButtons.YesNo) != Forms.DialogResult.Yes) return;
@@ -455,7 +455,7 @@ public sealed class MainForm : Forms.Form {
         using var http = new NetHttp.HttpClient(new NetHttp.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Lyra-Desktop/1.3.0");
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", candidate);
-        var r = await http.PostAsync("https://sanctuary.example/api/public/dell-sync", new NetHttp.StringContent("{\"action\":\"ping\"}", Encoding.UTF8, "application/json"));
+        var r = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new NetHttp.StringContent("{\"action\":\"ping\"}", Encoding.UTF8, "application/json"));
         state.Text = r.StatusCode == System.Net.HttpStatusCode.OK ? "Connected — the bridge answered. Credential not shown." : $"The bridge answered {(int)r.StatusCode}. Check the credential and try again.";
       } catch (Exception ex) { state.Text = "Could not reach the bridge: " + ex.GetType().Name; }
     };
