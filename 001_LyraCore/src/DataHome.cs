@@ -26,7 +26,7 @@ namespace Lyra.Core
             if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path))
                 return new HomeCheck(HomeStatus.Refused, path, "Choose a full folder path.", Array.Empty<string>());
             var full = Path.GetFullPath(path).TrimEnd('\\', '/');
-            var root = Path.GetPathRoot(full) ?? "";
+            var root = Path.GetPathRoot(Path.GetFullPath(path)) ?? "";
             if (string.Equals(full.TrimEnd('\\', '/'), root.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 return new HomeCheck(HomeStatus.Refused, full, "A whole drive cannot be Lyra's home; choose a folder inside it.", Array.Empty<string>());
             if (!fs.DriveReady(root))

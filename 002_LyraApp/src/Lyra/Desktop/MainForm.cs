@@ -179,6 +179,7 @@ public sealed class MainForm : Forms.Form {
       settings.HardwareShareOn = shareHardware.Checked; settings.Save();
       ApplyShareSchedule();
       shareState.Text = shareHardware.Checked ? "Sharing on — the first report goes out now." : "Sharing off. Nothing is being sent.";
+      if (shareHardware.Checked) _ = ShareHardwareAsync(fromTimer: true);
     };
     side.Controls.Add(shareHardware);
     foreach (int n in new[] { 1, 5, 15, 60 }) shareEvery.Items.Add(n == 1 ? "1 minute" : $"{n} minutes");
