@@ -262,6 +262,7 @@ public sealed class MainForm : Forms.Form {
       var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json"));
       if (resp.StatusCode == System.Net.HttpStatusCode.OK) {
         lastShareUtc = DateTime.UtcNow;
+        shareTimer.Stop(); ApplyShareSchedule(); // the next scheduled share counts from this one
         var accepted = HardwareShare.AcceptedFromResponse(await resp.Content.ReadAsStringAsync());
         shareState.Text = $"Hardware status shared at {DateTime.Now:t} — {accepted} reading(s) accepted. Only numbers left this computer.";
         SetStatus(shareState.Text);
