@@ -35,6 +35,8 @@ public partial class SettingsView : UserControl
 
         // Fill the screen list once the control is shown, then on user refresh.
         AttachedToVisualTree += (_, _) => LoadScreens();
+        // The "auto" entry is a text in the UI language.
+        Loc.Instance.LanguageChanged += (_, _) => LoadScreens();
 
         ScreenBox.SelectionChanged += (_, _) =>
         {
@@ -99,8 +101,7 @@ public partial class SettingsView : UserControl
 
     private void OnOpenBackupFolder(object? sender, RoutedEventArgs e)
     {
-        var vm = Vm;
-        if (vm?.HasBackupFolder == true) OpenFolder(vm.BackupFolder);
+        if (Vm is { } vm) OpenFolder(vm.BackupDir);
     }
 
     /// <summary>Open the diagnostic log in a small read-only window (newest last).</summary>
