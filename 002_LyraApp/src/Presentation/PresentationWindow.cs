@@ -184,7 +184,9 @@ public sealed class PresentationWindow : Window
     {
       if (e.PropertyName == nameof(PresentationState.ControlsOn)) ApplyControls();
     };
-    // Replaces the canvas-only content with the canvas under the overlay.
+    // Replaces the canvas-only content with the canvas under the overlay; the canvas leaves the
+    // window's Content first, as a control has one parent.
+    Content = null;
     Content = new Panel { Children = { _canvas, _overlay } };
   }
 

@@ -63,12 +63,12 @@ public sealed class ProjectorService
     if (_window is not null || _owner is null) return;
     var screens = _owner.Screens.All;
     var screen = Choose(screens);
-    _window = new PresentationWindow(_host.Presentation);
+    // Held in a local until it shows, so a window that fails to show does not count as open.
+    var window = new PresentationWindow(_host.Presentation);
     if (screen is null)
     {
       // No free screen: a regular window.
       IsWindowed = true;
-      var window = _window;
       // The plain window's position and size are saved into the settings as it closes.
       window.Closing += (_, _) => _host.UpdateSettings(s =>
         s with { ProjectorWindowPlacement = WindowPlacement.Capture(window) });
@@ -79,8 +79,9 @@ public sealed class ProjectorService
       IsWindowed = false;
       // Cast to double, so 1920×1080 gives about 1.78 rather than the integer 1.
       _host.Presentation.Aspect = (double)screen.Bounds.Width / screen.Bounds.Height;
-      _window.ShowOn(screen);
+      window.ShowOn(screen);
     }
+    _window = window;
     var opened = _window;
     // The comparison keeps _window pointing at a newer window if one was assigned before this
     // window's Closed event.
@@ -171,9 +172,9 @@ public sealed class ProjectorService
       for (var i = 0; i < screens.Count; i++)
       {
         if (Id(screens[i], i) != saved) continue;
-        // A saved primary display is used unless it is the only display, in which case the
-        // presentation falls back to a plain window.
-        return screens[i].IsPrimary && screens.Count == 1 ? null : screens[i];
+        // A saved display is used unless it is the only display, in which case the presentation
+        // falls back to a plain window; a lone display need not report itself as primary (Xvfb).
+        return screens.Count == 1 ? null : screens[i];
       }
     }
     // An empty or unmatched saved id falls through to the automatic choice.

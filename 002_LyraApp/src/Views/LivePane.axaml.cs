@@ -18,6 +18,9 @@ public partial class LivePane : UserControl
     public LivePane()
     {
         InitializeComponent();
+        // Focusable, so FocusLiveRequested can take the focus off the search box and the live keys
+        // reach the main window.
+        Focusable = true;
         PreviewFrame.PointerWheelChanged += (_, e) =>
         {
             if (DataContext is LiveViewModel vm && vm.IsLive && e.Delta.Y != 0)

@@ -136,7 +136,7 @@ namespace Lyra.App.Views
             hereIcon.FontSize = 12;
             hereContent.Children.Add(hereIcon);
             hereContent.Children.Add(TrText("live.here"));
-            var here = Segment("IsOutputHere", "OutputHereCommand", "live.here.tip", hereContent);
+            var here = Segment("IsHere", "ShowHereCommand", "live.here.tip", hereContent);
             KeyHints.SetKeys(here, "F5");
             segments.Children.Add(here);
 
@@ -147,11 +147,11 @@ namespace Lyra.App.Views
             var windowLabel = new TextBlock();
             // The window segment's label comes from the view model instead of a translation key,
             // unlike the other two segments.
-            windowLabel.Bind(TextBlock.TextProperty, Bound("OutputWindowLabel"));
+            windowLabel.Bind(TextBlock.TextProperty, Bound("WindowLabel"));
             windowContent.Children.Add(windowLabel);
-            segments.Children.Add(Segment("IsOutputWindow", "OutputWindowCommand", "live.output.windowTip", windowContent));
+            segments.Children.Add(Segment("IsWindow", "ShowWindowCommand", "live.output.windowTip", windowContent));
 
-            segments.Children.Add(Segment("IsOutputOff", "OutputOffCommand", "live.output.offTip", TrText("live.output.off")));
+            segments.Children.Add(Segment("IsOff", "ShowNowhereCommand", "live.output.offTip", TrText("live.output.off")));
 
             outputs.Child = segments;
             header.Children.Add(outputs);
@@ -192,16 +192,16 @@ namespace Lyra.App.Views
 
             Preview = new SongCanvas { Name = "Preview" };
             names.Register("Preview", Preview);
-            // Every canvas property comes from the Output object on the DataContext: song, theme,
+            // Every canvas property comes from the State object on the DataContext: song, theme,
             // mode, offset, text opacity, splash number and slide. The preview therefore shows
-            // whatever Output currently holds.
-            Preview.Bind(SongCanvas.SongProperty, Bound("Output.Song"));
-            Preview.Bind(SongCanvas.SongThemeProperty, Bound("Output.SongTheme"));
-            Preview.Bind(SongCanvas.ModeProperty, Bound("Output.Mode"));
-            Preview.Bind(SongCanvas.OffsetProperty, Bound("Output.Offset"));
-            Preview.Bind(SongCanvas.TextOpacityProperty, Bound("Output.TextOpacity"));
-            Preview.Bind(SongCanvas.SplashNumberProperty, Bound("Output.SplashNumber"));
-            Preview.Bind(SongCanvas.SlideProperty, Bound("Output.Slide"));
+            // whatever State currently holds.
+            Preview.Bind(SongCanvas.SongProperty, Bound("State.Song"));
+            Preview.Bind(SongCanvas.SongThemeProperty, Bound("State.Theme"));
+            Preview.Bind(SongCanvas.ModeProperty, Bound("State.Mode"));
+            Preview.Bind(SongCanvas.OffsetProperty, Bound("State.Offset"));
+            Preview.Bind(SongCanvas.TextOpacityProperty, Bound("State.TextOpacity"));
+            Preview.Bind(SongCanvas.SplashNumberProperty, Bound("State.SplashNumber"));
+            Preview.Bind(SongCanvas.SlideProperty, Bound("State.SlideIndex"));
             // Set locally once and not bound, unlike the other canvas properties, so the preview
             // always asks the canvas for its indicator.
             Preview.ShowIndicator = true;
@@ -220,7 +220,7 @@ namespace Lyra.App.Views
             nothing.Bind(IsVisibleProperty, Bound("!IsLive"));
             stage.Children.Add(nothing);
 
-            // Badge at the stage's top right, shown whenever Output.IsBlanked is true. Added last
+            // Badge at the stage's top right, shown whenever State.IsBlank is true. Added last
             // to the stage's Children, it paints above both the canvas and the idle message.
             var blanked = new Border
             {
@@ -231,7 +231,7 @@ namespace Lyra.App.Views
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Top
             };
-            blanked.Bind(IsVisibleProperty, Bound("Output.IsBlanked"));
+            blanked.Bind(IsVisibleProperty, Bound("State.IsBlank"));
             var blankedText = new TextBlock
             {
                 Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
@@ -246,7 +246,7 @@ namespace Lyra.App.Views
 
         /// <summary>
         /// Song details in row 2, hidden while not live: a title line, then a detail line with
-        /// author and slide position.
+        /// the song's source and slide position.
         /// </summary>
         private StackPanel BuildSongInfo()
         {
@@ -259,23 +259,23 @@ namespace Lyra.App.Views
             // supplies.
             titleRow.Children.Add(new TextBlock { Classes = { "songIcon" }, FontSize = 14 });
             var title = new TextBlock { Classes = { "h3" }, TextTrimming = TextTrimming.CharacterEllipsis };
-            title.Bind(TextBlock.TextProperty, Bound("SongTitle"));
+            title.Bind(TextBlock.TextProperty, Bound("Title"));
             titleRow.Children.Add(title);
             info.Children.Add(titleRow);
 
             var detailRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            // MaxWidth caps the author at 240 so a long name is trimmed with an ellipsis and
+            // MaxWidth caps the source at 240 so a long name is trimmed with an ellipsis and
             // leaves room for the position; inside a horizontal StackPanel nothing else would
             // limit its width.
-            var author = new TextBlock
+            var source = new TextBlock
             {
                 Classes = { "quiet" },
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 MaxWidth = 240
             };
-            author.Bind(TextBlock.TextProperty, Bound("SongAuthor"));
-            author.Bind(IsVisibleProperty, Bound("HasSongAuthor"));
-            detailRow.Children.Add(author);
+            source.Bind(TextBlock.TextProperty, Bound("SourceLabel"));
+            source.Bind(IsVisibleProperty, Bound("HasSource"));
+            detailRow.Children.Add(source);
             var position = new TextBlock { Classes = { "quiet" } };
             position.Bind(TextBlock.TextProperty, Bound("SlidePosition"));
             detailRow.Children.Add(position);
@@ -285,7 +285,7 @@ namespace Lyra.App.Views
         }
 
         /// <summary>
-        /// Jump lists in row 3, shown while ShowJumpBox is true: slide buttons first, then anchor
+        /// Jump lists in row 3, shown while HasJumps is true: slide buttons first, then anchor
         /// buttons, in one vertically scrolling stack.
         /// </summary>
         private Border BuildJumpBox(NameScope names)
@@ -298,7 +298,7 @@ namespace Lyra.App.Views
             };
             names.Register("JumpBox", JumpBox);
             Grid.SetRow(JumpBox, 3);
-            JumpBox.Bind(IsVisibleProperty, Bound("ShowJumpBox"));
+            JumpBox.Bind(IsVisibleProperty, Bound("HasJumps"));
 
             JumpScroll = new ScrollViewer
             {
@@ -319,10 +319,10 @@ namespace Lyra.App.Views
                 ItemsPanel = new FuncTemplate<Panel>(BuildSlidesPanel),
                 ItemTemplate = new FuncDataTemplate<SlideButton>(BuildSlideButton)
             };
-            slides.Bind(ItemsControl.ItemsSourceProperty, Bound("SlideButtons"));
+            slides.Bind(ItemsControl.ItemsSourceProperty, Bound("Slides"));
             // Each list also hides on its own Has flag, separately from whatever its items source
             // contains.
-            slides.Bind(IsVisibleProperty, Bound("HasSlideButtons"));
+            slides.Bind(IsVisibleProperty, Bound("HasSlides"));
             lists.Children.Add(slides);
 
             var anchors = new ItemsControl
@@ -330,8 +330,8 @@ namespace Lyra.App.Views
                 ItemsPanel = new FuncTemplate<Panel>(BuildAnchorsPanel),
                 ItemTemplate = new FuncDataTemplate<AnchorButton>(BuildAnchorButton)
             };
-            anchors.Bind(ItemsControl.ItemsSourceProperty, Bound("AnchorButtons"));
-            anchors.Bind(IsVisibleProperty, Bound("HasAnchorButtons"));
+            anchors.Bind(ItemsControl.ItemsSourceProperty, Bound("Anchors"));
+            anchors.Bind(IsVisibleProperty, Bound("HasAnchors"));
             lists.Children.Add(anchors);
 
             return JumpBox;
@@ -374,7 +374,7 @@ namespace Lyra.App.Views
                 ColumnSpacing = 6
             };
 
-            row.Children.Add(SongStep("PreviousSongCommand", "PreviousSongKeys", "PreviousSongTitle", "Icon.SongPrevious"));
+            row.Children.Add(SongStep("PreviousSongCommand", "PreviousKey", "PreviousLabel", "Icon.SongPrevious"));
 
             var well = new Border { Classes = { "well" }, Padding = new Thickness(6) };
             Grid.SetColumn(well, 1);
@@ -383,7 +383,7 @@ namespace Lyra.App.Views
             var slideNav = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             // The slide stepper hides when there are no slide buttons, while the paging row below
             // it stays visible.
-            slideNav.Bind(IsVisibleProperty, Bound("HasSlideButtons"));
+            slideNav.Bind(IsVisibleProperty, Bound("HasSlides"));
 
             var previousSlide = new Button { Classes = { "icon" }, Content = Icon("Icon.SlidePrevious") };
             previousSlide.Bind(Button.CommandProperty, Bound("PreviousSlideCommand"));
@@ -405,7 +405,7 @@ namespace Lyra.App.Views
             slideIcon.FontSize = 12;
             slideLabel.Children.Add(slideIcon);
             var slideText = new TextBlock();
-            slideText.Bind(TextBlock.TextProperty, Bound("SlideLabel"));
+            slideText.Bind(TextBlock.TextProperty, Bound("SlidePosition"));
             slideLabel.Children.Add(slideText);
             slideNav.Children.Add(slideLabel);
 
@@ -431,7 +431,7 @@ namespace Lyra.App.Views
             well.Child = stack;
             row.Children.Add(well);
 
-            var nextSong = SongStep("NextSongCommand", "NextSongKeys", "NextSongTitle", "Icon.SongNext");
+            var nextSong = SongStep("NextSongCommand", "NextKey", "NextLabel", "Icon.SongNext");
             Grid.SetColumn(nextSong, 2);
             row.Children.Add(nextSong);
 
@@ -439,14 +439,14 @@ namespace Lyra.App.Views
         }
 
         /// <summary>
-        /// Shows the previous and next song titles below the step row, hidden when CanStepSong is
+        /// Shows the previous and next song titles below the step row, hidden when HasNeighbors is
         /// false. The columns *,12,* split the width into two equal halves around a fixed 12-pixel
         /// gap, so 312 gives 150 each. The next title is right-aligned toward the right edge.
         /// </summary>
         private Grid BuildNeighbourSongs()
         {
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*") };
-            row.Bind(IsVisibleProperty, Bound("CanStepSong"));
+            row.Bind(IsVisibleProperty, Bound("HasNeighbors"));
 
             var previous = new TextBlock
             {
@@ -454,7 +454,7 @@ namespace Lyra.App.Views
                 FontSize = 12,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            previous.Bind(TextBlock.TextProperty, Bound("PreviousSongTitle"));
+            previous.Bind(TextBlock.TextProperty, Bound("PreviousLabel"));
             row.Children.Add(previous);
 
             var next = new TextBlock
@@ -465,7 +465,7 @@ namespace Lyra.App.Views
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(next, 2);
-            next.Bind(TextBlock.TextProperty, Bound("NextSongTitle"));
+            next.Bind(TextBlock.TextProperty, Bound("NextLabel"));
             row.Children.Add(next);
 
             return row;
@@ -498,8 +498,8 @@ namespace Lyra.App.Views
             themes.BindClass("override", Bound("HasThemeOverride"), null);
             themes.Bind(ItemsControl.ItemsSourceProperty, Bound("ThemeChoices"));
             // SelectedItem binds two-way by default in Avalonia, so picking a theme writes
-            // SelectedTheme back to the view model.
-            themes.Bind(SelectingItemsControl.SelectedItemProperty, Bound("SelectedTheme"));
+            // LiveTheme back to the view model.
+            themes.Bind(SelectingItemsControl.SelectedItemProperty, Bound("LiveTheme"));
             themes.HorizontalAlignment = HorizontalAlignment.Stretch;
             // Stretch plus a locally set MinWidth of 0 overrides any minimum the compact style
             // sets, letting the picker shrink into whatever the star column leaves.
@@ -517,9 +517,9 @@ namespace Lyra.App.Views
 
             var controls = new ToggleButton { Classes = { "compact" } };
             Grid.SetColumn(controls, 3);
-            // IsChecked binds two-way by default, so toggling writes Output.ShowControls directly,
+            // IsChecked binds two-way by default, so toggling writes State.ControlsOn directly,
             // without a command.
-            controls.Bind(ToggleButton.IsCheckedProperty, Bound("Output.ShowControls"));
+            controls.Bind(ToggleButton.IsCheckedProperty, Bound("State.ControlsOn"));
             Tr(controls, ToolTip.TipProperty, "live.controls.tip");
             KeyHints.SetKeys(controls, "C");
             var controlsContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -547,7 +547,7 @@ namespace Lyra.App.Views
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Margin = new Thickness(0, 0, 4, 0)
             };
-            blank.Bind(Button.CommandProperty, Bound("BlankCommand"));
+            blank.Bind(Button.CommandProperty, Bound("ToggleBlankCommand"));
             KeyHints.SetKeys(blank, "B");
             Tr(blank, ToolTip.TipProperty, "live.blankTip");
             blank.Content = IconLabel("Icon.Blank", "live.blank", HorizontalAlignment.Center);
@@ -604,7 +604,7 @@ namespace Lyra.App.Views
         }
 
         /// <summary>
-        /// Builds a previous or next song button. IsEnabled is bound to CanStepSong in addition to
+        /// Builds a previous or next song button. IsEnabled is bound to HasNeighbors in addition to
         /// the command, so the button is disabled whenever that flag is false. The tooltip shows
         /// the target song's title instead of a translated text.
         /// </summary>
@@ -612,7 +612,7 @@ namespace Lyra.App.Views
         {
             var button = new Button { Classes = { "songStep" } };
             button.Bind(Button.CommandProperty, Bound(commandPath));
-            button.Bind(IsEnabledProperty, Bound("CanStepSong"));
+            button.Bind(IsEnabledProperty, Bound("HasNeighbors"));
             button.Bind(KeyHints.KeysProperty, Bound(keysPath));
             button.Bind(ToolTip.TipProperty, Bound(titlePath));
             button.Content = Icon(iconKey);
@@ -707,7 +707,7 @@ namespace Lyra.App.Views
             return new Binding(path);
         }
 
-        private static Panel BuildSlidesPanel() => new WrapPanel();
+        private static Panel BuildSlidesPanel() => new WrapPanel { ItemSpacing = 4, LineSpacing = 4 };
 
         private static Panel BuildAnchorsPanel() => new StackPanel { Spacing = 2 };
 
@@ -717,7 +717,6 @@ namespace Lyra.App.Views
             var button = new Button
             {
                 Classes = { "chip" },
-                Margin = new Thickness(0, 0, 6, 6),
                 [!Button.CommandProperty] = new Binding("DataContext.ShowSlideCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
