@@ -35,7 +35,7 @@ public class LiveTests
         Dispatcher.UIThread.MainLoop(wait.Token);
     }
 
-    private static bool Key(MainWindow window, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
+    private static bool Press(MainWindow window, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
         window.HandleLiveKey(new KeyEventArgs { Key = key, KeyModifiers = modifiers });
 
     [AvaloniaFact]
@@ -65,5 +65,72 @@ public class LiveTests
         live.JumpToCommand.Execute(live.Anchors[2]); Settle();
         Assert.True(live.Anchors[2].IsCurrent);
         Assert.Equal(layout.Anchors[2].Position, state.Offset, 3);
+    }
+
+    [AvaloniaFact]
+    public void Slides_and_songs_of_the_source_step_and_jump()
+    {
+        var (vm, live, state, _) = Start();
+        vm.Present(Song(vm, 7), new PresentationSource("List", [Song(vm, 7), Song(vm, 10), Song(vm, 8)]));
+        live.NextSlideCommand.Execute(null);
+        Assert.Equal(1, state.SlideIndex);
+        live.ShowSlideCommand.Execute(live.Slides[2]);
+        Assert.True(live.Slides[2].IsCurrent);
+        live.PreviousSongCommand.Execute(null);
+        Assert.Equal((8, 0), (state.Song!.Number, state.SlideIndex));
+        live.NextSongCommand.Execute(null);
+        live.NextSongCommand.Execute(null);
+        Assert.Equal("10 · So nimm denn meine Hände", live.Title);
+    }
+
+    [AvaloniaFact]
+    public void Blank_controls_and_the_output_here_window_off_and_stop()
+    {
+        var (vm, live, state, _) = Start();
+        vm.Present(Song(vm, 5));
+        live.ToggleBlankCommand.Execute(null);
+        live.ToggleControlsCommand.Execute(null);
+        Assert.True(state.IsBlank && !state.ControlsOn);
+        live.ShowHereCommand.Execute(null);
+        Assert.True(live.IsHere && !live.IsWindow);
+        live.ShowWindowCommand.Execute(null);
+        Assert.True(live.IsWindow && !live.IsHere);
+        live.ShowNowhereCommand.Execute(null);
+        Assert.True(live.IsOff && live.IsLiveHidden);
+        live.StopCommand.Execute(null);
+        Assert.False(live.IsLive);
+    }
+
+    [AvaloniaFact]
+    public void Number_splash_theme_override_and_its_reset_and_the_colour_mode()
+    {
+        var (vm, live, state, _) = Start(s => s with { ShowNumberSplash = true });
+        vm.Present(Song(vm, 5));
+        Assert.Equal(5, state.SplashNumber);
+        var own = state.Theme!.Id;
+        live.LiveTheme = live.ThemeChoices.First(c => c.Id != own);
+        Assert.True(live.HasThemeOverride && state.Theme.Id != own);
+        live.ResetThemeCommand.Execute(null);
+        Assert.Equal(own, state.Theme.Id);
+        var dark = live.IsDarkMode;
+        live.ToggleModeCommand.Execute(null);
+        Assert.NotEqual(dark, live.IsDarkMode);
+        Assert.Equal(state.Mode, vm.Host.Settings.PresentationMode);
+    }
+
+    [AvaloniaFact]
+    public void The_live_keys_work_in_the_main_and_the_projector_window_with_page_keys_swapped()
+    {
+        var (vm, live, state, window) = Start(s => s with { ReversePageKeys = true });
+        vm.Present(Song(vm, 5), new PresentationSource("List", [Song(vm, 5), Song(vm, 7)]));
+        Assert.True(Press(window, Avalonia.Input.Key.D3));
+        Settle();
+        Assert.True(live.Anchors[2].IsCurrent);
+        Assert.True(Press(window, Avalonia.Input.Key.PageUp));
+        Assert.Equal(7, state.Song!.Number);
+        var projector = new PresentationWindow(state);
+        projector.ShowWindowed(null, vm.Projector.KeyHandler, null);
+        projector.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Right });
+        Assert.Equal(1, state.SlideIndex);
     }
 }
