@@ -21,6 +21,8 @@ public partial class LivePane : UserControl
         // Focusable, so FocusLiveRequested can take the focus off the search box and the live keys
         // reach the main window.
         Focusable = true;
+        // A clicked button would keep the focus and take Space for itself: the pane takes it back.
+        AddHandler(Avalonia.Controls.Button.ClickEvent, (_, _) => Focus());
         PreviewFrame.PointerWheelChanged += (_, e) =>
         {
             if (DataContext is LiveViewModel vm && vm.IsLive && e.Delta.Y != 0)

@@ -1,7 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Lyra.App.Presentation;
 using Lyra.App.Services;
 using Lyra.App.ViewModels;
@@ -132,5 +135,19 @@ public class LiveTests
         projector.ShowWindowed(null, vm.Projector.KeyHandler, null);
         projector.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Right });
         Assert.Equal(1, state.SlideIndex);
+    }
+
+    [AvaloniaFact]
+    public void Space_after_a_click_on_a_live_button_pages_instead_of_pressing_the_button_again()
+    {
+        var (vm, _, state, window) = Start();
+        vm.Present(Song(vm, 5));
+        var blank = window.Live.GetVisualDescendants().OfType<Button>().First(b => b.Command == vm.Live.ToggleBlankCommand);
+        blank.Focus();
+        blank.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+        Settle();
+        Assert.False(state.IsBlank);
+        Assert.True(state.Offset > 0);
     }
 }
