@@ -55,6 +55,9 @@ public sealed class UpdateService(AppHost host)
         await new UpdateClient(Http).DownloadAsync(offer, download, progress);
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(download, File.GetUnixFileMode(target));
+        // Run as "dotnet Lyra.dll" the process is the dotnet host, which must not be replaced.
+        if (Path.GetFileNameWithoutExtension(target) == "dotnet")
+            throw new InvalidOperationException("Only the published program can update itself.");
         Directory.CreateDirectory(LyraPaths.LogsDir);
         var script = Path.Combine(Path.GetTempPath(), "Lyra-update.ps1");
         await File.WriteAllTextAsync(script,
