@@ -2,7 +2,8 @@ using Lyra.Core.Model;
 
 namespace Lyra.App.Services;
 
-/// <summary>The songs shown during this session, oldest first; a song shown again moves to the end.</summary>
+/// <summary>The songs shown during this session, in the order first shown; a song shown again keeps its place,
+/// so presenting from the history does not reorder it.</summary>
 public sealed class History
 {
     private readonly List<Song> _songs = [];
@@ -13,7 +14,7 @@ public sealed class History
 
     public void Add(Song song)
     {
-        _songs.RemoveAll(s => s.Id == song.Id);
+        if (_songs.Any(s => s.Id == song.Id)) return;
         _songs.Add(song);
         Changed?.Invoke(this, EventArgs.Empty);
     }
