@@ -67,8 +67,6 @@ public sealed partial class SettingsViewModel : ObservableObject
     public string Version => _host.Version;
     public string SongCount => Loc.F("settings.counts", _host.Store.Songs.Count, _host.Store.Themes.Count, _host.Store.Lists.Count);
     public bool HasBackupFolder => BackupFolder.Length > 0;
-    /// <summary>The chosen backup folder; none chosen means the store's own one, where it makes its daily backups.</summary>
-    public string BackupDir => HasBackupFolder ? BackupFolder : LyraPaths.Display(_host.Store.Folder.BackupsDir);
     public string EffectiveUpdateSource =>
         UpdateClient.ResolveSource(UpdateSource, LyraPaths.SourceFile) ?? Loc.T("settings.update.noSource");
 
@@ -191,7 +189,6 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         Save();
         OnPropertyChanged(nameof(HasBackupFolder));
-        OnPropertyChanged(nameof(BackupDir));
         RefreshBackups();
     }
 
@@ -199,16 +196,18 @@ public sealed partial class SettingsViewModel : ObservableObject
     private void RefreshBackups()
     {
         Backups.Clear();
-        foreach (var b in BackupService.List(BackupDir)) Backups.Add(new BackupEntry(b));
+        if (BackupFolder.Length == 0) return;
+        foreach (var b in BackupService.List(BackupFolder)) Backups.Add(new BackupEntry(b));
         SelectedBackup = Backups.FirstOrDefault();
     }
 
     [RelayCommand]
     private void BackupNow()
     {
+        if (BackupFolder.Length == 0) return;
         try
         {
-            var path = BackupService.Create(_host.Store.Folder, BackupDir, _host.Version, "manual");
+            var path = BackupService.Create(_host.Store.Folder, BackupFolder, _host.Version, "manual");
             ActionTrail.Add("Settings: backup");
             RefreshBackups();
             _toast(Loc.F("settings.backup.done", Path.GetFileName(path)), null);
@@ -263,7 +262,5 @@ public sealed partial class SettingsViewModel : ObservableObject
         }
         OnPropertyChanged(nameof(DataFolder));
         OnPropertyChanged(nameof(SongCount));
-        OnPropertyChanged(nameof(BackupDir));
-        RefreshBackups();
     }
 }

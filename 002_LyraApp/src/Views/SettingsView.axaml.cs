@@ -101,7 +101,8 @@ public partial class SettingsView : UserControl
 
     private void OnOpenBackupFolder(object? sender, RoutedEventArgs e)
     {
-        if (Vm is { } vm) OpenFolder(vm.BackupDir);
+        var vm = Vm;
+        if (vm?.HasBackupFolder == true) OpenFolder(vm.BackupFolder);
     }
 
     /// <summary>Open the diagnostic log in a small read-only window (newest last).</summary>

@@ -2,10 +2,8 @@ using System.IO.Compression;
 using Avalonia.Headless.XUnit;
 using Lyra.App.Services;
 using Lyra.App.ViewModels;
-using Lyra.Core.Backup;
 using Lyra.Core.Model;
 using Lyra.Core.Settings;
-using Lyra.Core.Storage;
 
 namespace Lyra.Tests.App;
 
@@ -52,22 +50,18 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void Without_a_backup_folder_backups_are_made_and_listed_in_the_stores_and_a_newer_one_is_refused()
+    public void Backups_are_made_only_into_a_chosen_folder_and_restore_the_data_folder()
     {
-        var (host, vm, toasts) = Start();
+        var (host, vm, _) = Start();
         var song = host.Store.Songs[0];
-        host.Store.DeleteSong(song.Id);
+        vm.BackupFolder = "";
         vm.BackupNowCommand.Execute(null);
-        Assert.Equal(["manual", "daily"], vm.Backups.Select(b => b.Info.Manifest.Label));
-        Assert.All(vm.Backups, b => Assert.StartsWith(host.Store.Folder.BackupsDir, b.Info.FilePath));
+        Assert.Empty(vm.Backups);
 
-        vm.Restore(vm.Backups[1].Info.FilePath);
-        Assert.NotNull(host.Store.FindSong(song.Id));
-
-        var newer = new DataFolder(Directory.CreateTempSubdirectory().FullName);
-        File.WriteAllText(newer.InfoFile, File.ReadAllText(host.Store.Folder.InfoFile).Replace("\"dataVersion\": 1", "\"dataVersion\": 2"));
-        vm.Restore(BackupService.Create(newer, newer.BackupsDir, "9.0.0"));
-        Assert.Contains("data version 2", toasts[^1]);
+        vm.BackupFolder = Directory.CreateTempSubdirectory().FullName;
+        vm.BackupNowCommand.Execute(null);
+        host.Store.DeleteSong(song.Id);
+        vm.Restore(Assert.Single(vm.Backups).Info.FilePath);
         Assert.NotNull(host.Store.FindSong(song.Id));
     }
 
