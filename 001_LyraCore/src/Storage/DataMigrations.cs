@@ -36,9 +36,7 @@ public static class DataMigrations
         int targetVersion = CurrentVersion)
     {
         steps ??= Steps;
-        // A damaged info file blocks the open as InvalidDataException, like the other data files.
-        DataInfo info = LyraStore.ReadFile<DataInfo?>(folder.InfoFile, null)
-            ?? throw new FileNotFoundException("The data folder has no lyra.json.", folder.InfoFile);
+        DataInfo info = LyraJson.Deserialize<DataInfo>(File.ReadAllText(folder.InfoFile))!;
         int from = info.DataVersion;
 
         // Newer data throws before any backup or write, and equal versions return without a

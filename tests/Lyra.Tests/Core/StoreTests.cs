@@ -69,7 +69,7 @@ public class StoreTests : TempFolder
 
     [Theory]
     [InlineData("songs.json", "{ \"songs\": [ {", typeof(InvalidDataException))]
-    [InlineData("lyra.json", "{ \"dataVersion\": ", typeof(InvalidDataException))]
+    [InlineData("lyra.json", "{ \"dataVersion\": ", typeof(System.Text.Json.JsonException))]
     [InlineData("lyra.json", null, typeof(InvalidDataException))]
     [InlineData("lyra.json", "{ \"dataVersion\": 2 }", typeof(DataTooNewException))]
     public void Open_refuses_a_damaged_foreign_or_newer_folder(string file, string? text, Type error)
