@@ -14,7 +14,8 @@ public static class WindowPlacement
     {
         // A maximized window keeps its last normal size, so only the state is taken from it then.
         var state = window.WindowState == WindowState.Maximized ? WindowState.Maximized : WindowState.Normal;
-        return string.Join(",", window.Position.X, window.Position.Y,
+        return string.Join(",", window.Position.X.ToString(CultureInfo.InvariantCulture),
+            window.Position.Y.ToString(CultureInfo.InvariantCulture),
             ((int)window.Width).ToString(CultureInfo.InvariantCulture),
             ((int)window.Height).ToString(CultureInfo.InvariantCulture), state);
     }

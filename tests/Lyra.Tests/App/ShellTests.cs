@@ -1,4 +1,8 @@
+using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Lyra.App.Services;
 using Lyra.App.Presentation;
 using Lyra.App.ViewModels;
 
@@ -15,5 +19,18 @@ public class ShellTests
         vm.Query = "#englisch";
         vm.RunSearch();
         Assert.InRange(vm.Results.Count, 1, 9);
+    }
+
+    [AvaloniaFact]
+    public void A_window_placement_is_written_as_it_is_read_whatever_the_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+        try
+        {
+            var window = new Window { Position = new PixelPoint(-300, 40), Width = 800, Height = 600 };
+            Assert.Equal("-300,40,800,600,Normal", WindowPlacement.Capture(window));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
