@@ -71,7 +71,7 @@ public sealed partial class ListsViewModel : ObservableObject
 
         // Points the picker at the selected entry only if that entry passed the filter; a null
         // here leaves SelectedEntry as it is.
-        PickedEntry = VisibleEntries.FirstOrDefault(e => ReferenceEquals(e, SelectedEntry));
+        PickedEntry = VisibleEntries.FirstOrDefault(e => Equals(e, SelectedEntry));
     }
     [ObservableProperty] private ListEntry? _selectedEntry;
     [ObservableProperty] private SongItem? _selectedItem;
@@ -425,7 +425,7 @@ public sealed partial class ListsViewModel : ObservableObject
         _loading = false;
         AddError = "";
         // The picker shows the selection only when it is visible under the current filter.
-        PickedEntry = VisibleEntries.FirstOrDefault(e => ReferenceEquals(e, value));
+        PickedEntry = VisibleEntries.FirstOrDefault(e => Equals(e, value));
         LoadItems();
         // The derived flags and labels read SelectedEntry, so each one is raised here.
         OnPropertyChanged(nameof(HasSelection));

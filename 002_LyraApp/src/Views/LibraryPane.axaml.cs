@@ -17,7 +17,8 @@ public partial class LibraryPane : UserControl
         InitializeComponent();
         Results.DoubleTapped += (_, _) =>
             (DataContext as MainViewModel)?.PresentSelectedCommand.Execute(null);
-        Results.KeyDown += (_, e) =>
+        // The row marks Enter handled itself, so handled events are taken too.
+        Results.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key != Key.Enter)
                 return;
@@ -26,6 +27,6 @@ public partial class LibraryPane : UserControl
             vm.PresentSelectedCommand.Execute(null);
             // Marking Enter handled stops it from bubbling to parent controls.
             e.Handled = true;
-        };
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
     }
 }

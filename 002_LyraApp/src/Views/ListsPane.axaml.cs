@@ -6,6 +6,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Lyra.App.ViewModels;
 
@@ -19,14 +20,15 @@ public partial class ListsPane : UserControl
 
         Items.DoubleTapped += (_, _) => Present();
 
-        Items.KeyDown += (_, e) =>
+        // The row marks Enter handled itself, so handled events are taken too.
+        Items.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter)
             {
                 Present();
                 e.Handled = true;
             }
-        };
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
 
         // Tunnel routing runs this before the ListBox handles the keys itself, so Alt+arrows
         // reorder entries instead of moving the selection. Unhandled keys such as Enter fall
@@ -47,8 +49,9 @@ public partial class ListsPane : UserControl
                 return;
 
             e.Handled = true;
-            // Keeps keyboard focus on the list so repeated shortcuts keep working.
-            Items.Focus();
+            // Keeps keyboard focus on the list so repeated shortcuts keep working: on the selected
+            // row, once the rows are rebuilt (the list itself takes no focus).
+            Dispatcher.UIThread.Post(() => Items.ContainerFromIndex(Items.SelectedIndex)?.Focus(), DispatcherPriority.Loaded);
         }, RoutingStrategies.Tunnel);
 
         AddBox.KeyDown += (_, e) =>

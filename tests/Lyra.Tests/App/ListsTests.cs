@@ -1,6 +1,11 @@
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Lyra.App.Services;
 using Lyra.App.ViewModels;
+using Lyra.App.Views;
 
 namespace Lyra.Tests.App;
 
@@ -85,5 +90,31 @@ public class ListsTests
         Assert.Equal([1, 501], Numbers(lists));
         lists.RemoveItemCommand.Execute(null);
         Assert.Equal([501], Numbers(lists));
+    }
+
+    [AvaloniaFact]
+    public void In_the_window_Del_repeats_and_Enter_presents_and_the_picker_keeps_the_list()
+    {
+        var (host, vm) = LibraryTests.Start();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.ShowSectionCommand.Execute(Section.Lists);
+        var lists = vm.Lists;
+        lists.NewListCommand.Execute(null);
+        AddNumbers(lists, 1, 2, 3, 501);
+        lists.SelectedItem = lists.Items[0];
+        Dispatcher.UIThread.RunJobs();
+        var rows = window.GetVisualDescendants().OfType<ListsPane>().Single().Items;
+        rows.ContainerFromIndex(0)!.Focus();
+
+        foreach (var left in new[] { 3, 2, 1 })
+        {
+            window.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(left, lists.Items.Count);
+        }
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Equal(501, host.Presentation.Song?.Number);
+        Assert.Same(lists.PickedEntry, lists.VisibleEntries.Single(e => Equals(e, lists.SelectedEntry)));
     }
 }
