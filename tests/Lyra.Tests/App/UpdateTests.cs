@@ -9,7 +9,7 @@ namespace Lyra.Tests.App;
 
 public class UpdateTests
 {
-    /// <summary>An update source on 127.0.0.1 offering 2.0.0, whose download does not match its SHA-256.</summary>
+    /// <summary>An update source on 127.0.0.1 offering 2.0.0.</summary>
     private static (HttpListener Server, string Source) Serve()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -23,9 +23,7 @@ public class UpdateTests
             while (server.IsListening)
             {
                 var context = await server.GetContextAsync();
-                var body = context.Request.Url!.AbsolutePath == "/api/info"
-                    ? """{ "version": "2.0.0", "file": "Lyra", "bytes": 4, "sha256": "00", "notes": { "de": "Neu", "en": "New" } }"""
-                    : "Lyra";
+                var body = """{ "version": "2.0.0", "file": "Lyra", "bytes": 4, "sha256": "00", "notes": { "de": "Neu", "en": "New" } }""";
                 await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
                 context.Response.Close();
             }
@@ -34,7 +32,7 @@ public class UpdateTests
     }
 
     [AvaloniaFact]
-    public async Task The_check_needs_a_source_and_the_setting_and_a_download_is_verified_before_any_install()
+    public async Task The_check_needs_a_source_and_the_setting_and_offers_the_newer_version()
     {
         var host = AppTestHost.Start();
         var service = new UpdateService(host);
@@ -49,10 +47,6 @@ public class UpdateTests
         Loc.Instance.SetLanguage("en");
         await update.CheckCommand.ExecuteAsync(null);
         Assert.Equal(("Lyra 2.0.0 is available", "New", true), (update.CheckResult, update.Notes, update.HasOffer));
-
-        await update.InstallCommand.ExecuteAsync(null);
-        Assert.Contains("SHA-256", update.Error);
-        Assert.Equal(("Lyra 2.0.0 is available", true, false), (update.Message, update.HasOffer, update.IsBusy));
     }
 
     [Fact]

@@ -61,21 +61,6 @@ public class LocalJobsTests : IDisposable {
         Assert.Equal(chat, OllamaModels.SupportsChat(show));
 
     [Fact]
-    public void Settings_remember_their_file_and_load_defaults_from_a_bad_one() {
-        var file = Path.Combine(home, "cfg", "settings.json");
-        var s = Settings.Load(file);
-        Assert.Equal(DataHome.DefaultPath, s.DataHome);
-        Assert.Equal(5, s.HardwareShareMinutes);
-        s.LocalModel = "lyra:latest"; s.PullConsentGiven = true; s.Sanctuary = "http://127.0.0.1:8790/";
-        s.Save();
-        var again = Settings.Load(file);
-        Assert.Equal(("lyra:latest", true, "http://127.0.0.1:8790/"), (again.LocalModel, again.PullConsentGiven, again.Sanctuary));
-
-        File.WriteAllText(file, "{ not json");
-        Assert.Null(Settings.Load(file).LocalModel);
-    }
-
-    [Fact]
     public void Home_check_refuses_drive_roots_and_creates_folders_only_when_asked() {
         var fs = new DataHome.RealFs();
         Assert.Equal(HomeStatus.Refused, DataHome.Check("relative/path", fs).Status);

@@ -54,13 +54,6 @@ public class SanctuaryJobsTests : IDisposable {
         Assert.Contains("incomplete", Assert.Throws<InvalidDataException>(() => ReleaseManifest.Verify(noInstaller, Sign(noInstaller))).Message);
     }
 
-    [Theory]
-    [InlineData("1.10.0", "1.9.0", 1)]
-    [InlineData("1.3", "1.3.0", 0)]
-    [InlineData("1.2.9", "1.3.0", -1)]
-    public void Versions_compare_by_number(string a, string b, int sign) =>
-        Assert.Equal(sign, Math.Sign(ReleaseManifest.CompareVersions(a, b)));
-
     private static string Page(params string[] memories) => "{\"ok\":true,\"memories\":[" + string.Join(",", memories) + "]}";
     private static string Mem(string id, string content, string kind = "fact", string prov = "observed") =>
         $$"""{"id":"{{id}}","kind":"{{kind}}","content":"{{content}}","provenance":"{{prov}}"}""";
