@@ -227,7 +227,7 @@ public sealed class MainForm : Forms.Form {
       core.NewWindowRequested += (_, e) => { e.Handled = true; if (WebMessageGate.IsTrustedOrigin(OriginOf(e.Uri))) core.Navigate(e.Uri); else OpenExternal(e.Uri); };
       core.WebMessageReceived += OnWebMessage;
       core.Navigate(settings.Sanctuary);
-      SetStatus($"Sanctuary (online) loaded from {settings.Sanctuary} Local Ollama is only used in the Local view.");
+      SetStatus($"Sanctuary (online) loaded from {settings.Sanctuary}. Local Ollama is only used in the Local view.");
     } catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) {
       SetStatus("Microsoft Edge WebView2 Runtime is missing. Install it from Microsoft, then reopen Lyra. Local view still works.");
       web.Visible = false; local.Visible = true;
