@@ -194,10 +194,11 @@ public static class BackupService
             return;
         }
 
-        // Names are sorted descending as strings, which the fixed-width timestamp makes newest
-        // first; Skip leaves the first keep names, so a keep of 0 or less deletes every backup.
+        // Names without ".zip" are sorted descending as ordinal strings, which the fixed-width
+        // timestamp makes newest first and which puts ...-140509-2 before ...-140509; Skip leaves
+        // the first keep names, so a keep of 0 or less deletes every backup.
         var zips = Directory.EnumerateFiles(dir, FilePrefix + "*.zip")
-            .OrderDescending()
+            .OrderByDescending(Path.GetFileNameWithoutExtension, StringComparer.Ordinal)
             .Skip(keep);
         foreach (var zip in zips)
         {

@@ -88,8 +88,8 @@ public static class CrashReport
 
     private static void AddFile(ZipArchive zip, string path, string name)
     {
-        // Only IOException is caught, so a file that cannot be opened is left out while the rest
-        // of the bundle is still written.
+        // IO and access errors are caught, so a file that cannot be opened is left out while the
+        // rest of the bundle is still written.
         try
         {
             // Share the file with the still-running app instead of failing:
@@ -99,7 +99,7 @@ public static class CrashReport
             using var target = zip.CreateEntry(name).Open();
             source.CopyTo(target);
         }
-        catch (IOException) { /* a file we cannot read is not worth the bundle */ }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* a file we cannot read is not worth the bundle */ }
     }
 }
 
@@ -132,7 +132,7 @@ public static class Log
                              .OrderDescending().Skip(14))
                     File.Delete(stale);
             }
-            catch (IOException) { /* logging must never take the app down */ }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* logging must never take the app down */ }
         }
     }
 
@@ -170,7 +170,7 @@ public static class Log
                     Path.Combine(_dir, $"lyra-{DateTime.Now:yyyy-MM-dd}.log"),
                     permanent + Environment.NewLine);
             }
-            catch (IOException) { /* disk full, permissions: keep the app running */ }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* disk full, permissions: keep the app running */ }
         }
     }
 }

@@ -215,7 +215,8 @@ public sealed class LyraStore
             if (!keepThemes && data.Themes.Count > 0)
             {
                 _themes = [.. BuiltInThemes.AddMissing(data.Themes)];
-                _defaultThemeId = data.DefaultThemeId ?? _themes[0].Id;
+                // As on opening, a default that matches none of the themes falls back to the first.
+                _defaultThemeId = data.DefaultThemeId is { } d && _themes.Any(t => t.Id == d) ? d : _themes[0].Id;
             }
             WriteSongs();
             WriteThemes();
@@ -249,9 +250,9 @@ public sealed class LyraStore
                 }
             }
             // Imported lists drop the IDs of skipped songs, so they never point to a song that was
-            // not added.
+            // not added. As with themes, a list whose ID is already stored is not added again.
             var skippedIds = skipped.Select(s => s.Id).ToHashSet();
-            foreach (var list in data.Lists)
+            foreach (var list in data.Lists.Where(l => _lists.All(x => x.Id != l.Id)))
             {
                 _lists.Add(list with
                 {
@@ -352,7 +353,8 @@ public sealed class LyraStore
     /// </summary>
     public string ImportImage(string sourcePath)
     {
-        // The file is read and written outside the lock. Only the session set is updated under it.
+        // The file is read and written outside the lock. Only the session set is updated under it,
+        // before the write, so a cleanup running meanwhile never takes the new file for unused.
         var bytes = File.ReadAllBytes(sourcePath);
         // The name comes from the first 16 hex characters of the SHA-256 of the content, so
         // importing the same bytes again returns the same name without writing a second copy. Its
@@ -360,15 +362,15 @@ public sealed class LyraStore
         // ".jpg".
         var hash = Convert.ToHexStringLower(SHA256.HashData(bytes))[..16];
         var name = $"img-{hash}{Path.GetExtension(sourcePath).ToLowerInvariant()}";
+        lock (_gate)
+        {
+            _ = _importedThisSession.Add(name);
+        }
         _ = Directory.CreateDirectory(Folder.ImagesDir);
         var target = Path.Combine(Folder.ImagesDir, name);
         if (!File.Exists(target))
         {
             File.WriteAllBytes(target, bytes);
-        }
-        lock (_gate)
-        {
-            _ = _importedThisSession.Add(name);
         }
         return name;
     }

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using Avalonia.Headless.XUnit;
 using Lyra.App.Services;
 using Lyra.App.ViewModels;
+using Lyra.Core.Diagnostics;
 using Lyra.Core.Model;
 using Lyra.Core.Settings;
 
@@ -69,6 +70,11 @@ public class SettingsTests
     public void A_fatal_error_leaves_one_report_for_the_next_start_and_the_data_can_be_added()
     {
         AppTestHost.Start();
+        // Logging stays silent when its folder cannot be made or today's file cannot be written.
+        Log.Initialize("/sys/lyra-logs");
+        var logs = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(logs, $"lyra-{DateTime.Now:yyyy-MM-dd}.log"));
+        Log.Initialize(logs);
         CrashHandler.WriteFatal(new InvalidOperationException("boom"), "test");
         var report = CrashHandler.TakePending();
         Assert.Null(CrashHandler.TakePending());
