@@ -156,6 +156,7 @@ public sealed partial class PresentationState : ObservableObject
         // at the top and fade in from invisible.
         _timer.Stop();
         Offset = 0;
+        _fromOffset = 0;
         _targetOffset = 0;
         IsBlank = false;
         TextOpacity = 0;
@@ -215,6 +216,7 @@ public sealed partial class PresentationState : ObservableObject
         IsBlank = false;
         Offset = 0;
         _targetOffset = 0;
+        OnPropertyChanged(nameof(HasThemeOverride));
         NotifyNeighbors();
     }
     public void ScrollLines(int lines)

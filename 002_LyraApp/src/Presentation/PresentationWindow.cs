@@ -123,6 +123,7 @@ public sealed class PresentationWindow : Window
       TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
     title.Bind(TextBlock.TextProperty,
       new Avalonia.Data.Binding("Song.Title") { Source = _state });
+    var blur = new BackdropBlur { State = _state, CornerRadius = new CornerRadius(14) };
     // The mark ignores hit testing, so it never takes pointer input away from what lies under it.
     var mark = new Panel
     {
@@ -133,7 +134,7 @@ public sealed class PresentationWindow : Window
       IsHitTestVisible = false,
       Children =
       {
-        new BackdropBlur { State = _state, CornerRadius = new CornerRadius(14) },
+        blur,
         new Border
         {
           Classes = { "overlayBar" }, CornerRadius = new CornerRadius(14), Padding = new Thickness(16, 9),
@@ -155,7 +156,7 @@ public sealed class PresentationWindow : Window
     RequestedThemeVariant = _state.Mode == ColorMode.Dark
       ? ThemeVariant.Dark : ThemeVariant.Light;
     // Keeps the theme and the mark's opacity in step with later changes to the state.
-    _state.PropertyChanged += (_, e) =>
+    System.ComponentModel.PropertyChangedEventHandler follow = (_, e) =>
     {
       if (e.PropertyName == nameof(PresentationState.Mode))
         RequestedThemeVariant = _state.Mode == ColorMode.Dark
@@ -163,6 +164,7 @@ public sealed class PresentationWindow : Window
       else if (e.PropertyName == nameof(PresentationState.TextOpacity))
         mark.Opacity = _state.TextOpacity;
     };
+    _state.PropertyChanged += follow;
     // The overlay starts invisible and fades over 150 ms whenever ShowControls or HideControls
     // changes its opacity.
     var overlay = new Panel
@@ -180,9 +182,17 @@ public sealed class PresentationWindow : Window
     // Applied now and again on each ControlsOn change; the show button is bound to the inverse, so
     // either the controls or that button are visible.
     ApplyControls();
-    _state.PropertyChanged += (_, e) =>
+    System.ComponentModel.PropertyChangedEventHandler followControls = (_, e) =>
     {
       if (e.PropertyName == nameof(PresentationState.ControlsOn)) ApplyControls();
+    };
+    _state.PropertyChanged += followControls;
+    // The shared state outlives the window, so a closed window lets go of it.
+    Closed += (_, _) =>
+    {
+      _state.PropertyChanged -= follow;
+      _state.PropertyChanged -= followControls;
+      blur.State = null;
     };
     // Replaces the canvas-only content with the canvas under the overlay; the canvas leaves the
     // window's Content first, as a control has one parent.

@@ -146,7 +146,7 @@ public static class SongLayoutEngine
             }
             var bold = line.Has(RunStyle.Refrain);
             var aside = line.Has(RunStyle.Aside);
-            var indent = line.Indent * (size2 / BottomPadding) + (bold ? refrainIndent : 0);
+            var indent = line.Indent * size2 + (bold ? refrainIndent : 0);
             // The wrap width never drops below four font sizes, so a deep indent cannot squeeze
             // the text to nothing.
             var wrap = Math.Max(size2 * 4, area.Width - indent);

@@ -2,8 +2,8 @@
  * Opens a mail to a given address with a file attached. On Windows it calls MAPISendMailW with the
  * compose dialog; a success or cancel code counts as opened, while any other code or a missing
  * library falls through. The fallback starts a mailto: URI through the shell and reveals the file
- * in Explorer so the user can attach it by hand. The Result tells the caller which of these
- * happened.
+ * in Explorer, or elsewhere in the system's file manager, so the user can attach it by hand. The
+ * Result tells the caller which of these happened.
  */
 namespace Lyra.App.Services;
 
@@ -81,13 +81,14 @@ public static class MailService
         try
         {
             // /select opens the folder with the file highlighted, and the path is quoted so spaces
-            // in it survive. A failure to start is only logged.
-            Process.Start(new ProcessStartInfo
+            // in it survive. Elsewhere the system's file manager opens the file's folder. A failure
+            // to start is only logged.
+            Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo
             {
                 FileName = "explorer.exe",
                 Arguments = "/select,\"" + path + "\"",
                 UseShellExecute = false,
-            });
+            } : new ProcessStartInfo { FileName = System.IO.Path.GetDirectoryName(path)!, UseShellExecute = true });
         }
         catch (Exception ex) { Log.Warn($"Cannot open the Explorer: {ex.Message}"); }
     }

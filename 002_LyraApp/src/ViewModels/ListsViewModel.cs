@@ -146,6 +146,19 @@ public sealed partial class ListsViewModel : ObservableObject
         _queryTimer.Start();
     }
 
+    /// <summary>
+    /// Saves a query still waiting for its pause into the list it was typed for, before a reload
+    /// or another selection refills the editor.
+    /// </summary>
+    private void SavePendingQuery()
+    {
+        if (_queryTimer.IsEnabled)
+        {
+            _queryTimer.Stop();
+            SaveQuery();
+        }
+    }
+
     private void SaveQuery()
     {
         if (SelectedEntry?.List is not { IsSearch: true } stored)
@@ -181,6 +194,7 @@ public sealed partial class ListsViewModel : ObservableObject
     /// <summary>Called after every store change - rebuilds the entries.</summary>
     public void Reload()
     {
+        SavePendingQuery();
         // Entries are recreated below, so the selection is remembered by list id or as the history
         // flag, not by instance.
         var selectedId = SelectedEntry?.List?.Id;
@@ -413,6 +427,8 @@ public sealed partial class ListsViewModel : ObservableObject
             SelectedEntry = value;
         }
     }
+
+    partial void OnSelectedEntryChanging(ListEntry? value) => SavePendingQuery();
 
     partial void OnSelectedEntryChanged(ListEntry? value)
     {

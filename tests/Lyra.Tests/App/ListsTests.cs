@@ -63,6 +63,11 @@ public class ListsTests
         vm.SaveSearchAsListCommand.Execute(null);
         var lists = vm.Lists;
         Assert.True(lists.IsSearchList);
+        var search = lists.SelectedEntry!.List!.Id;
+        lists.ListQuery = "Abendruhe";
+        lists.PickedEntry = lists.VisibleEntries[0];
+        Assert.Equal("Abendruhe", host.Store.Lists.Single(l => l.Id == search).Query);
+        lists.PickedEntry = lists.VisibleEntries.First(e => e.List?.Id == search);
         lists.CopyAsSongListCommand.Execute(null);
         Assert.True(lists.IsSongList);
         Assert.Equal([502], Numbers(lists));

@@ -49,6 +49,9 @@ public class LiveTests
         Assert.True(live.IsWindow && live.IsOnAir);
         Assert.Equal(5, state.Song!.Number);
         Assert.Equal(["Str. 1", "Str. 2", "Str. 4"], live.Anchors.Select(a => a.Name));
+
+        vm.Present(vm.Host.Store.SaveSong(Lyra.Core.Model.Song.Create(900, "Indented", "<indent n=\"2\">deep</indent>\nflat")));
+        Assert.Equal([2 * state.Theme!.FontSize, 0], state.Layout!.Lines.Select(l => l.Left));
     }
 
     [AvaloniaFact]

@@ -172,8 +172,9 @@ namespace Lyra.Desktop
                                 case 2: state = "AC only"; break;
                                 case 3: state = "Full"; break;
                                 case 4: state = "Low"; break;
-                                case 5: state = "Charging"; break;
-                                case 6: state = "Charging";  break;
+                                case 5: state = "Critical"; break;
+                                case 6: case 7: case 8: case 9: state = "Charging";  break;
+                                case 11: state = "Partially charged"; break;
                             }
                         }
                         return new List<HardwareReading>

@@ -337,7 +337,7 @@ public sealed class MainForm : Forms.Form {
     var text = input.Text.Trim();
     if (text.Length == 0 && pending.Count == 0) return;
     if (models.SelectedItem is not string model) { SetStatus("Choose a local model first (Ollama must be running)."); return; }
-    input.Enabled = false;
+    input.Enabled = false; send.Enabled = false;
     try {
       var outgoing = text;
       if (pending.Count > 0) {
@@ -375,7 +375,7 @@ public sealed class MainForm : Forms.Form {
     } catch (Exception ex) {
       transcript.AppendText($"[not sent — your draft is kept]\r\n\r\n");
       SetStatus("Local reply failed: " + ex.Message);
-    } finally { input.Enabled = true; input.Focus(); }
+    } finally { input.Enabled = true; send.Enabled = models.SelectedItem is string; input.Focus(); }
   }
 
   // ---- Pull-only sync ----------------------------------------------------
