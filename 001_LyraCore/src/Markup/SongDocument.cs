@@ -1,32 +1,44 @@
+/*
+ * Represents a parsed song as slides and gives flattened views over them in slide order: every
+ * line, every anchor, the joined plain text, the first non-blank line and the image keys.
+ */
 namespace Lyra.Core.Markup;
 
 /// <summary>
-/// A run of text sharing one style and indent. An anchor run carries the
-/// anchor's name and an empty <see cref="Text"/>, so it counts as no word.
+/// Ein geparstes Lied: Folien mit ihren Zeilen und Sprungmarken.
 /// </summary>
-/// <remarks>
-/// An anchor is a run rather than a field so that an edit that splits or
-/// merges a line carries the anchor's tag with its words.
-/// </remarks>
-public sealed record Run(string Text, RunStyle Style, int Indent = 0, string? AnchorName = null)
+public sealed record SongDocument(IReadOnlyList<Slide> Slides)
 {
-    /// <summary>This run carries a nav anchor rather than text of its own.</summary>
-    public bool IsAnchor => AnchorName != null;
-}
+  public static SongDocument Parse(string text) => MarkupParser.Parse(text);
 
-/// <summary>
-/// One slide of a song: its name — <c>&lt;slide name="…"&gt;</c>, empty when
-/// untagged — and its lines, in order, with the styling each one carries.
-/// </summary>
-public sealed record Slide(string Name, IReadOnlyList<DocLine> Lines)
-{
-    /// <summary>
-    /// The anchors a slide's lines carry, in the order their tags stand.
-    /// Read off the runs, so they move with their lines.
-    /// </summary>
-    public IReadOnlyList<Anchor> Anchors { get; } = Lines
-        .SelectMany((line, index) => line.Runs
-            .Where(r => r.IsAnchor)
-            .Select(r => new Anchor(r.AnchorName!, index)))
-        .ToList();
+  /// <summary>
+  /// Alle Zeilen ueber alle Folien hinweg.
+  /// </summary>
+  public IReadOnlyList<DocLine> Lines { get; } =
+    Slides.SelectMany(s => s.Lines).ToList();
+
+  /// <summary>
+  /// Alle Sprungmarken (<c>&lt;anchor /&gt;</c>) ueber alle Folien hinweg, in Reihenfolge.
+  /// </summary>
+  public IReadOnlyList<Anchor> Anchors { get; } =
+    Slides.SelectMany(s => s.Anchors).ToList();
+
+  /// <summary>
+  /// Joins each line's plain text with a single newline, so blank lines stay as empty entries and
+  /// slide boundaries add no extra separator.
+  /// </summary>
+  public string PlainText =>
+    string.Join('\n', Lines.Select(l => l.PlainText));
+
+  /// <summary>
+  /// Erste nicht-leere Zeile, getrimmt; leer wenn keine vorhanden ist.
+  /// </summary>
+  public string FirstLine =>
+    Lines.FirstOrDefault(l => !l.IsBlank)?.PlainText.Trim() ?? "";
+
+  /// <summary>
+  /// Die <see cref="SongImage.Key"/>s aller <c>&lt;image&gt;</c>-Platzhalter in Reihenfolge.
+  /// </summary>
+  public IEnumerable<string> ImageKeys =>
+    Lines.Where(l => l.Image is not null).Select(l => l.Image!.Key);
 }
