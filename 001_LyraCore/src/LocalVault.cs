@@ -20,11 +20,11 @@ namespace Lyra.Core
         private const int IvLen = 16;
         private const int KeyLen = 32;
 
-        public static string ValidatePassphrase(string p1, string p2)
+        public static string ValidatePassphrase(string passphrase, string confirmation)
         {
-            p1 ??= "";
-            if (p1.Length < MinPassphrase) return $"Use at least {MinPassphrase} characters.";
-            if (p1 != p2) return "The two passphrases don't match.";
+            passphrase ??= "";
+            if (passphrase.Length < MinPassphrase) return $"Use at least {MinPassphrase} characters.";
+            if (passphrase != confirmation) return "The two passphrases don't match.";
             return null;
         }
 
@@ -65,10 +65,10 @@ namespace Lyra.Core
                 byte[] salt = UnB64(r.GetProperty("salt").GetString());
                 byte[] iv = UnB64(r.GetProperty("iv").GetString());
                 byte[] tag = UnB64(r.GetProperty("hmac").GetString());
-                byte[] ct = UnB64(r.GetProperty("ciphertext").GetString());
+                byte[] ciphertext = UnB64(r.GetProperty("ciphertext").GetString());
 
                 byte[] expect = Hmac(Derive(passphrase, salt, 2),
-                                     Concat(iv, ct));
+                                     Concat(iv, ciphertext));
                 if (!FixedTimeEquals(tag, expect)) return null;
 
                 using var aes = Aes.Create();
@@ -76,7 +76,7 @@ namespace Lyra.Core
                 aes.IV = iv;
                 aes.Mode = CipherMode.CBC;
                 using var dec = aes.CreateDecryptor();
-                return dec.TransformFinalBlock(ct, 0, ct.Length);
+                return dec.TransformFinalBlock(ciphertext, 0, ciphertext.Length);
             }
             catch { return null; }
         }

@@ -31,8 +31,8 @@ namespace Lyra.Core
     /// </summary>
     public sealed class MemoryMirror
     {
-        static readonly HashSet<string> Prov = new() { "observed", "inferred", "speculative" };
-        static readonly HashSet<string> Stop = new()
+        static readonly HashSet<string> KnownProvenances = new() { "observed", "inferred", "speculative" };
+        static readonly HashSet<string> StopWords = new()
         {
             "about","tell","what","when","where","which","that","this","with","have",
             "your","from","they","them","there","would","could","should","just","know",
@@ -70,7 +70,7 @@ namespace Lyra.Core
                 string id = S("id"), content = S("content");
                 if (id.Length == 0 || content.Length == 0) continue;
                 string prov = S("provenance");
-                bool assumed = !Prov.Contains(prov);
+                bool assumed = !KnownProvenances.Contains(prov);
                 list.Add(new PulledMemory(id, kind, content,
                     assumed ? "inferred" : prov, assumed, S("source"), S("created_at")));
             }
@@ -100,7 +100,7 @@ namespace Lyra.Core
         {
             var words = new HashSet<string>(
                 System.Text.RegularExpressions.Regex.Split(query.ToLowerInvariant(), "[^a-z0-9]+")
-                    .Where(w => w.Length > 3 && !Stop.Contains(w)));
+                    .Where(w => w.Length > 3 && !StopWords.Contains(w)));
             var all = Load().Values.ToList();
             if (words.Count == 0)
                 return all.Where(m => m.Kind == "system").Take(max).ToList();

@@ -11,7 +11,7 @@ public sealed class BackupException(BackupProblem problem, string message) : Exc
 }
 
 /// <summary>What a backup file promises about itself, without the file
-/// having to be restored to be inspected (F-113).</summary>
+/// having to be restored to be inspected.</summary>
 public sealed record BackupInfo(string FilePath, BackupManifest Manifest)
 {
     /// <summary>

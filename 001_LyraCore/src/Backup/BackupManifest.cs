@@ -6,7 +6,7 @@ namespace Lyra.Core.Backup;
 
 /// <summary>
 /// The manifest of a backup: what was backed up, from which version, with
-/// what sizes and fingerprints (F-113).
+/// what sizes and fingerprints.
 /// </summary>
 public sealed record BackupManifest
 {

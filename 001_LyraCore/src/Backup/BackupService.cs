@@ -133,7 +133,7 @@ public static class BackupService
             var manifest = LyraJson.Deserialize<BackupManifest>(reader.ReadToEnd());
             // The marker is compared exactly and case-sensitively; any other value, null included,
             // counts as not a backup.
-            if (manifest.Format != "lyra-backup")
+            if (manifest.Format != BackupManifest.FormatName)
             {
                 throw new BackupException(BackupProblem.NotABackup, "The file is not a Lyra backup.");
             }
@@ -212,12 +212,12 @@ public static class BackupService
     /// before-restore backup, or null when the folder was empty.
     /// </summary>
     public static string? Restore(
-        string zipPath, DataFolder folder, string appVersion, int supportedDataVersion = 1)
+        string zipPath, DataFolder folder, string appVersion, int supportedDataVersion = DataMigrations.CurrentVersion)
     {
         // ReadManifest runs first, so an unreadable file fails with NotABackup before any version
         // check.
         var manifest = ReadManifest(zipPath);
-        if (manifest.FormatVersion > 1)
+        if (manifest.FormatVersion > BackupManifest.CurrentFormatVersion)
         {
             throw new BackupException(BackupProblem.FormatTooNew,
                 $"The backup has format version {manifest.FormatVersion}. Update Lyra first.");

@@ -153,8 +153,8 @@ public static class Log
     {
         // The level is left-aligned to five characters, so "INFO" becomes "INFO " and "ERROR"
         // fills the column.
-        var permanent = $"{DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)} {level,-5} {message}";
-        Recent.Enqueue(permanent);
+        var line = $"{DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)} {level,-5} {message}";
+        Recent.Enqueue(line);
         // Concurrent writers can briefly push the count past 200, but each keeps dequeuing until
         // it is back at 200.
         while (Recent.Count > 200 && Recent.TryDequeue(out _)) { }
@@ -168,7 +168,7 @@ public static class Log
                 // midnight starts a new file with no rollover step.
                 File.AppendAllText(
                     Path.Combine(_dir, $"lyra-{DateTime.Now:yyyy-MM-dd}.log"),
-                    permanent + Environment.NewLine);
+                    line + Environment.NewLine);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* disk full, permissions: keep the app running */ }
         }

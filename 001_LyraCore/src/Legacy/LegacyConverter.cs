@@ -162,13 +162,13 @@ public static class LegacyConverter
     // Turning CR LF and lone CR into LF lets Normalize, the trimming and the tag count all work on
     // single-character line breaks.
     var normalized = legacyText.Replace("\r\n", "\n").Replace('\r', '\n');
-    var writer = Markup.MarkupWriter.Normalize(normalized);
-    var text = TrimEnd(writer);
+    var markup = Markup.MarkupWriter.Normalize(normalized);
+    var text = TrimEnd(markup);
     if (report is not null)
     {
       // A text counts as trimmed when TrimEnd shortened the normalized result. Tags are counted on
       // the input before normalizing.
-      if (text.Length != writer.Length) report.TrimmedTexts++;
+      if (text.Length != markup.Length) report.TrimmedTexts++;
       if (!TagsBalanced(normalized)) report.RepairedTexts++;
     }
     return text;
@@ -349,7 +349,7 @@ public static class LegacyConverter
     var (br, bg, bb) = Rgb(b);
     // Moves each channel the given fraction from a toward b, rounds it and writes it as two
     // uppercase hex digits.
-    static int M(int x, int y, double amount) => (int)Math.Round(x + (y - x) * amount);
-    return $"#{M(ar, br, amount):X2}{M(ag, bg, amount):X2}{M(ab, bb, amount):X2}";
+    static int MixChannel(int x, int y, double amount) => (int)Math.Round(x + (y - x) * amount);
+    return $"#{MixChannel(ar, br, amount):X2}{MixChannel(ag, bg, amount):X2}{MixChannel(ab, bb, amount):X2}";
   }
 }

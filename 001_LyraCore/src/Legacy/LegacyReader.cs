@@ -36,15 +36,15 @@ public static class LegacyReader
         if (!File.Exists(songsPath))
             throw new FileNotFoundException("The folder has no lyrasongs.xml.", songsPath);
         XDocument songs = Load(songsPath);
-        string styles = Path.Combine(folder, StylesFile);
-        string lists = Path.Combine(folder, ListsFile);
+        string stylesPath = Path.Combine(folder, StylesFile);
+        string listsPath = Path.Combine(folder, ListsFile);
         // The songs document is loaded once and read twice. An absent styles or lists file gives
         // an empty list; only a missing songs file throws.
         return new LegacyData(
             ReadSongs(songs),
             ReadTranslations(songs),
-            File.Exists(styles) ? ReadStyles(Load(styles)) : [],
-            File.Exists(lists) ? ReadLists(Load(lists)) : []);
+            File.Exists(stylesPath) ? ReadStyles(Load(stylesPath)) : [],
+            File.Exists(listsPath) ? ReadLists(Load(listsPath)) : []);
     }
 
     /// <summary>

@@ -109,6 +109,6 @@ public static partial class MarkupCompletion
     }
 
     // Matches only right after an image attribute's opening quote.
-    [System.Text.RegularExpressions.GeneratedRegex("<image\\b[^<>]*\\b(align|width)=\"$")]
+    [GeneratedRegex("<image\\b[^<>]*\\b(align|width)=\"$")]
     private static partial Regex ImageAttribute();
 }

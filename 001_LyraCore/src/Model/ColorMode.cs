@@ -3,7 +3,7 @@
  */
 namespace Lyra.Core.Model;
 
-/// <summary>Color mode of a <see cref="ThemeRecord"/>.</summary>
+/// <summary>Color mode of a <see cref="Theme"/>.</summary>
 public enum ColorMode
 {
     Light,

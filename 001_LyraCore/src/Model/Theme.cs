@@ -43,13 +43,13 @@ public sealed record Theme
     /// <summary>Height in reference pixels, like the text's.</summary>
     public double TitleFontSize { get; init; } = 40;
 
-    /// <summary>
-    /// An aside is drawn at AsideScale times FontSize, so with the defaults it is 0.8 × 56 = 44.8
-    /// reference pixels.
-    /// </summary>
     public RefrainStyle RefrainStyle { get; init; }
 
     /// <summary>Part headers, comments, and interlude lines in the text's size; less scales them.</summary>
+    /// <remarks>
+    /// An aside is drawn at AsideScale times FontSize, so with the defaults it is 0.8 × 56 = 44.8
+    /// reference pixels.
+    /// </remarks>
     public double AsideScale { get; init; } = 0.8;
 
     /// <summary>Page colours for the light colour mode.</summary>

@@ -3,7 +3,7 @@
  */
 namespace Lyra.Core.Search;
 
-/// <summary>Kind of a single hit of <see cref="SearchEngine"/>.</summary>
+/// <summary>Kind of a single hit of <see cref="SongIndex"/>.</summary>
 public enum HitKind
 {
     ExactNumber,

@@ -108,7 +108,7 @@ public sealed class LyraStore
         {
             throw new InvalidDataException($"The folder {folder.Root} has data files but no lyra.json.");
         }
-        _ = DataMigrations.Run(folder, appVersion, null, 1);
+        _ = DataMigrations.Run(folder, appVersion);
         return Load(folder, appVersion, clock ?? (() => DateTimeOffset.Now));
     }
 
@@ -136,7 +136,7 @@ public sealed class LyraStore
         AtomicFile.WriteAllText(folder.ListsFile, LyraJson.Serialize(new ListsFile { Lists = seed.Lists }));
         AtomicFile.WriteAllText(folder.InfoFile, LyraJson.Serialize(new DataInfo
         {
-            DataVersion = 1,
+            DataVersion = DataMigrations.CurrentVersion,
             CreatedWith = appVersion,
             LastWrittenWith = appVersion,
         }));

@@ -27,10 +27,10 @@ public static class LegacyImport
     public static ImportReport Run(string legacyFolder, Core.Storage.LyraStore store,
         ImportMode mode, bool dryRun)
     {
-        var (data, report) = LegacyConverter.Convert(LegacyReader.Read(legacyFolder), null);
+        var (data, report) = LegacyConverter.Convert(LegacyReader.Read(legacyFolder));
         // Returns before touching the store, so the report's counts show what would be imported.
         if (dryRun || store is null) return report;
-        if (mode == ImportMode.Replace) store.ReplaceAll(data, false);
+        if (mode == ImportMode.Replace) store.ReplaceAll(data);
         else
         {
             // Merge returns the songs it skipped; each gets one warning.
