@@ -56,7 +56,7 @@ public partial class App : Application
                                        or System.IO.IOException
                                        or UnauthorizedAccessException)
         {
-            // Program.Main has not set the interface language yet, so the default language is used here.
+            // The saved settings could not be read, so the default language is used here.
             Log.Error("Cannot open the data folder.", ex);
             Services.Loc.Instance.SetLanguage(null);
             return StartupError(ex.Message);

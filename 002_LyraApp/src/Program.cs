@@ -73,9 +73,9 @@ internal static class Program
     private static string ReadVersion()
     {
         var attribute = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
-        var v = attribute?.InformationalVersion ?? "0.0.0";
-        var plus = v.IndexOf('+');
-        return plus >= 0 ? v[..plus] : v;
+        var version = attribute?.InformationalVersion ?? "0.0.0";
+        var plus = version.IndexOf('+');
+        return plus >= 0 ? version[..plus] : version;
     }
 
     private static void TryDelete(string path)

@@ -252,9 +252,8 @@ public sealed partial class LiveViewModel : ObservableObject
 
     private void RebuildAnchors()
     {
-        // Item1 holds each anchor's name; a null layout gives an empty list, which clears the
-        // buttons.
-        var names = State.Layout?.Anchors.Select(a => a.Item1.Name).ToList() ?? new List<string>();
+        // A null layout gives an empty list, which clears the buttons.
+        var names = State.Layout?.Anchors.Select(a => a.Anchor.Name).ToList() ?? new List<string>();
         Replace(Anchors, names, (i, name) => new AnchorButton(i, name));
         // Marked after Replace so freshly built buttons also get their current flag.
         MarkCurrent(Anchors, State.CurrentAnchorIndex);

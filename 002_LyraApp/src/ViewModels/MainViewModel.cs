@@ -165,8 +165,8 @@ public sealed partial class MainViewModel : ObservableObject
             // Reload runs before SelectedItem is read, so the preview is built from current list
             // data.
             Lists.Reload();
-            var list = Lists.SelectedItem;
-            Detail = list is null ? null : new SongDetailViewModel(Host, list.Song);
+            var item = Lists.SelectedItem;
+            Detail = item is null ? null : new SongDetailViewModel(Host, item.Song);
         }
         if (value == Section.Settings) Settings.Load();
         if (value == Section.Help && Help.Selected is null) Help.Show(null);

@@ -64,18 +64,18 @@ public sealed partial class ModeFields : ObservableObject
     {
         // Uses the field's hex, upper-cased, only when a field with that key exists and is valid;
         // otherwise keeps the old value, so an invalid text field leaves old.Text.
-        string V(string key, string value)
+        string HexOr(string key, string fallback)
         {
             var field = Colors.FirstOrDefault(f => f.Key == key);
-            return field is null || !field.IsValid ? value : field.Hex.ToUpperInvariant();
+            return field is null || !field.IsValid ? fallback : field.Hex.ToUpperInvariant();
         }
 
         // Opacity is clamped, so 1.4 becomes 1 and -0.2 becomes 0; the image path is copied
         // unchecked.
         return new ThemeColors
         {
-            Text = V("text", old.Text), Background = V("background", old.Background), Aside = V("aside", old.Aside),
-            Accent = V("accent", old.Accent), TitleText = V("titleText", old.TitleText), TitleBackground = V("titleBackground", old.TitleBackground),
+            Text = HexOr("text", old.Text), Background = HexOr("background", old.Background), Aside = HexOr("aside", old.Aside),
+            Accent = HexOr("accent", old.Accent), TitleText = HexOr("titleText", old.TitleText), TitleBackground = HexOr("titleBackground", old.TitleBackground),
             BackgroundImage = BackgroundImage,
             BackgroundImageOpacity = System.Math.Clamp(ImageOpacity, 0, 1)
         };

@@ -166,7 +166,7 @@ namespace Lyra.App.ViewModels
             // Built with with from the selected theme, so values not on the form, such as Id,
             // carry over unchanged. Out-of-range input is clamped, e.g. FontSize 200 becomes 160
             // and LineHeight 0.8 becomes 1.0; a blank name keeps the old one.
-            var theme = selected with
+            return selected with
             {
                 Name = string.IsNullOrWhiteSpace(Name) ? selected.Name : Name.Trim(),
                 FontFamily = FontFamily == "Inter" ? "" : FontFamily ?? "",
@@ -180,7 +180,6 @@ namespace Lyra.App.ViewModels
                 Light = Light.Read(selected.Light),
                 Dark = Dark.Read(selected.Dark),
             };
-            return theme;
         }
 
         private void Changed()

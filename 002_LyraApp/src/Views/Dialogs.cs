@@ -15,8 +15,8 @@ using Lyra.App.Services;
 
 namespace Lyra.App.Views;
 
-/// <summary>Small window helpers used by the edit controls. Dialogs open above the app —
-/// the in-show surface is an override canvas, not an internal modal (behaviour.md §1).</summary>
+/// <summary>Small modal windows (a confirmation and a picture preview) opened above the
+/// owning window.</summary>
 public static class Dialogs
 {
     public static async Task<bool> Confirm(Visual from, string title, string text, string okText)

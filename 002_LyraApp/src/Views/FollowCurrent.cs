@@ -9,13 +9,12 @@ using Lyra.App.Presentation;
 
 namespace Lyra.App.Views;
 
-/// <summary>Keeps the outgoing master's current card on screen inside its service list —
-/// the edit surface of behaviour.md §4.8 is the same chain as the run surface's, and on a
-/// several-times-screen-length checklist the current card can sit off-screen.</summary>
+/// <summary>Keeps the button marked current on screen inside a scrolling jump list; on a long
+/// list it could otherwise sit off-screen.</summary>
 public static class FollowCurrent
 {
-    /// <summary>Step highlighting fires four times per step line (offset, index, song and
-    /// slide) and a song change rebuilds the flow, so this lands on the dispatcher and
+    /// <summary>Step highlighting fires several times per step (offset, slide index and
+    /// song) and a song change rebuilds the flow, so this lands on the dispatcher and
     /// scrolls only when the current card actually changed.</summary>
     public static void Attach(ScrollViewer scroll, PresentationState state)
     {

@@ -712,7 +712,7 @@ namespace Lyra.App.Views
         private static Panel BuildAnchorsPanel() => new StackPanel { Spacing = 2 };
 
         /// <summary>Slide chip: the slide's name; a click shows that slide.</summary>
-        private static Control BuildSlideButton(SlideButton b, INameScope _)
+        private static Control BuildSlideButton(SlideButton slide, INameScope _)
         {
             var button = new Button
             {
@@ -721,8 +721,8 @@ namespace Lyra.App.Views
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
                 },
-                CommandParameter = b,
-                Content = new TextBlock { Text = b.Label, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 160 },
+                CommandParameter = slide,
+                Content = new TextBlock { Text = slide.Label, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 160 },
             };
             // Adds or removes the "current" class as the item's IsCurrent value changes.
             button.BindClass("current", new Binding(nameof(PlaceButton.IsCurrent)), null!);
@@ -730,7 +730,7 @@ namespace Lyra.App.Views
         }
 
         /// <summary>Anchor row: the key hint, then the anchor's name; a click jumps there.</summary>
-        private static Control BuildAnchorButton(AnchorButton b, INameScope _)
+        private static Control BuildAnchorButton(AnchorButton anchor, INameScope _)
         {
             var button = new Button
             {
@@ -739,18 +739,18 @@ namespace Lyra.App.Views
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
                 },
-                CommandParameter = b,
+                CommandParameter = anchor,
                 Content = new StackPanel
                 {
                     Orientation = Orientation.Horizontal, Spacing = 8,
                     Children =
                     {
-                        new TextBlock { Text = b.Key, Classes = { "keySign" }, MinWidth = 12 },
-                        new TextBlock { Text = b.Name, TextTrimming = TextTrimming.CharacterEllipsis },
+                        new TextBlock { Text = anchor.Key, Classes = { "keySign" }, MinWidth = 12 },
+                        new TextBlock { Text = anchor.Name, TextTrimming = TextTrimming.CharacterEllipsis },
                     }
                 },
             };
-            Services.KeyHints.SetKeys(button, b.Key);
+            Services.KeyHints.SetKeys(button, anchor.Key);
             button.BindClass("current", new Binding(nameof(PlaceButton.IsCurrent)), null!);
             return button;
         }

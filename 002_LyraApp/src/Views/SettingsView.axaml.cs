@@ -41,8 +41,7 @@ public partial class SettingsView : UserControl
         ScreenBox.SelectionChanged += (_, _) =>
         {
             if (_loadingScreens || ScreenBox.SelectedItem is not ScreenOption selected) return;
-            var newId = selected.Id == string.Empty ? string.Empty : selected.Id;
-            AppHost.Current.UpdateSettings(s => s with { PresentationScreen = newId });
+            AppHost.Current.UpdateSettings(s => s with { PresentationScreen = selected.Id });
             // Reopening moves the projector to the chosen screen; with no reachable projector only
             // the setting is saved.
             Projector?.Reopen();

@@ -24,11 +24,10 @@ public partial class SongDetailView : UserControl
         var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         flyout.Items.Add(new MenuItem { Header = Loc.T("detail.duplicate"), Command = vm.DuplicateSelectedCommand });
         var add = new MenuItem { Header = Loc.T("detail.addToList") };
-        foreach (SongList l in vm.AllLists)
+        foreach (SongList list in vm.AllLists)
         {
-            var target = l;
-            var item = new MenuItem { Header = l.Name };
-            item.Click += (_, _) => vm.AddToList(target);
+            var item = new MenuItem { Header = list.Name };
+            item.Click += (_, _) => vm.AddToList(list);
             add.Items.Add(item);
         }
         // With no lists, the submenu stays visible but disabled.

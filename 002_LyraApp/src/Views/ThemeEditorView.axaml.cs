@@ -22,8 +22,8 @@ public partial class ThemeEditorView : UserControl
     public ThemeEditorView()
     {
         InitializeComponent();
-        // 枚举项的显示名：任何 UI 语言下 ItemTemplate 默认显示 ToString() 即英文，
-        // 这里按枚举值显式取译文
+        // By default the ItemTemplate shows the enum's ToString(), English in every interface
+        // language, so each value's translation is looked up here.
         RefrainBox.ItemTemplate = new FuncDataTemplate<RefrainStyle>(
             (v, _) => new TextBlock { Text = Loc.T("themes.refrain." + v) });
         TitleModeBox.ItemTemplate = new FuncDataTemplate<TitleMode>(
