@@ -286,9 +286,7 @@ public sealed partial class PresentationState : ObservableObject
         // Wraps in both directions. With 5 songs at index 0 and direction -1, (-1 % 5 + 5) % 5
         // gives 4.
         var index = ((SourceIndex + direction) % count + count) % count;
-        var song = Source.Songs[index];
-        var source = Source;
-        Show(song, source, splash, splashSeconds);
+        Show(Source.Songs[index], Source, splash, splashSeconds);
         // Show looks the song up by Id and takes the first match. Setting the index afterwards
         // keeps the position exact when a song appears twice in the list.
         SourceIndex = index;

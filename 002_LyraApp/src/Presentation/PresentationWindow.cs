@@ -56,9 +56,8 @@ public sealed class PresentationWindow : Window
     ShowInTaskbar = false;
     CanResize = true;
     Background = Brushes.Black;
-    var canvas = SongCanvas.For(state);
-    _canvas = canvas;
-    Content = canvas;
+    _canvas = SongCanvas.For(state);
+    Content = _canvas;
   }
 
   /// <summary>Shows full screen on the given system display, without taking
@@ -167,13 +166,12 @@ public sealed class PresentationWindow : Window
     _state.PropertyChanged += follow;
     // The overlay starts invisible and fades over 150 ms whenever ShowControls or HideControls
     // changes its opacity.
-    var overlay = new Panel
+    _overlay = new Panel
     {
       Opacity = 0,
       Transitions = new Transitions { new DoubleTransition { Property = OpacityProperty, Duration = TimeSpan.FromMilliseconds(150) } },
       Children = { mark, controls, ShowControlsButton(controls) },
     };
-    _overlay = overlay;
     void ApplyControls()
     {
       mark.IsVisible = _state.ControlsOn;

@@ -82,10 +82,9 @@ public sealed class ProjectorService
       window.ShowOn(screen);
     }
     _window = window;
-    var opened = _window;
     // The comparison keeps _window pointing at a newer window if one was assigned before this
     // window's Closed event.
-    _window.Closed += (_, _) => { if (_window == opened) _window = null; StateChanged?.Invoke(this, EventArgs.Empty); };
+    window.Closed += (_, _) => { if (_window == window) _window = null; StateChanged?.Invoke(this, EventArgs.Empty); };
     // Focus returns to the owner; both show paths above set ShowActivated to false.
     _owner.Activate();
     Log.Info("Projector opened on " + (screen is null ? "a window" : screen.DisplayName) + ".");

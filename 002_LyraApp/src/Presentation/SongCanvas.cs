@@ -18,7 +18,7 @@ using Lyra.Core.Model;
 
 namespace Lyra.App.Presentation;
 
-/// <summary>Vektoriacky canvas piesne. 1080 logickych jednotiek v osi Y, sirka = ratio * 1080.</summary>
+/// <summary>Vector canvas of a song: 1080 logical units tall, ratio × 1080 wide.</summary>
 public sealed class SongCanvas : Control
 {
     public static readonly StyledProperty<Song?> SongProperty =
@@ -62,7 +62,7 @@ public sealed class SongCanvas : Control
     public bool ShowIndicator { get => GetValue(ShowIndicatorProperty); set => SetValue(ShowIndicatorProperty, value); }
     public int Slide { get => GetValue(SlideProperty); set => SetValue(SlideProperty, value); }
 
-    /// <summary>Kontrola napojena na PresentationState.</summary>
+    /// <summary>A canvas bound to a PresentationState.</summary>
     public static SongCanvas For(PresentationState state)
     {
         var canvas = new SongCanvas();
@@ -95,7 +95,7 @@ public sealed class SongCanvas : Control
         DrawBackground(context, bounds, colors);
         // Worked example: a control 1280 by 720 pixels gives scale 0.6 and ratio about 1.778, so
         // the logical width is about 1920.
-        var scale = bounds.Height / 1080;
+        var scale = bounds.Height / Lyra.Core.Model.Theme.ReferenceHeight;
         var ratio = bounds.Width / bounds.Height;
         // A splash number replaces all song content, so the title, lyrics and indicator are
         // skipped while it is set.
@@ -108,8 +108,8 @@ public sealed class SongCanvas : Control
                 // The number is 300 logical units high and centred in both axes; at ratio 16/9 its
                 // x position is (1920 - layout.Width) / 2.
                 var layout = new TextLayout(splash.ToString(), typeface, 300, SongLayoutEngine.Brush(colors.Text), textAlignment: TextAlignment.Center);
-                var width = 1080 * ratio;
-                layout.Draw(context, new Point((width - layout.Width) / 2, (1080 - layout.Height) / 2));
+                var width = Lyra.Core.Model.Theme.ReferenceHeight * ratio;
+                layout.Draw(context, new Point((width - layout.Width) / 2, (Lyra.Core.Model.Theme.ReferenceHeight - layout.Height) / 2));
             }
             return;
         }
@@ -168,13 +168,12 @@ public sealed class SongCanvas : Control
                 }
             }
         }
-        // Zvisly indikator polohy: zobrazi sa, ak text piesne presahuje textovu oblast.
+        // Vertical position indicator: shown when the song text is taller than the text area.
         if (ShowIndicator && layoutResult.ContentHeight > layoutResult.TextArea.Height)
         {
             // The indicator is drawn after the transform and opacity scopes have ended, so it
-            // ignores TextOpacity and converts logical units to pixels by hand. Here bottom holds
-            // the pixel y of the text area's top edge.
-            var bottom = layoutResult.TextArea.Y * scale;
+            // ignores TextOpacity and converts logical units to pixels by hand.
+            var trackTop = layoutResult.TextArea.Y * scale;
             var height = layoutResult.TextArea.Height * scale;
             var total = layoutResult.ContentHeight + layoutResult.TextArea.Height;
             // Worked example: with a text area 800 high, content 1600 high and scale 0.5, height
@@ -182,15 +181,15 @@ public sealed class SongCanvas : Control
             var barHeight = Math.Max(10, height * layoutResult.TextArea.Height / total);
             // The bar moves in proportion to Offset / MaxOffset, and Max(1, ...) keeps a zero
             // MaxOffset from dividing by zero.
-            var barY = bottom + (height - barHeight) * (Offset / Math.Max(1, layoutResult.MaxOffset));
+            var barY = trackTop + (height - barHeight) * (Offset / Math.Max(1, layoutResult.MaxOffset));
             var accent = SongLayoutEngine.Brush(colors.Accent);
             // The track is translucent grey, 3 pixels wide and 5 pixels from the right edge.
-            context.FillRectangle(new SolidColorBrush(Color.FromArgb(40, 128, 128, 128)), new Rect(bounds.Width - 5, bottom, 3, height));
+            context.FillRectangle(new SolidColorBrush(Color.FromArgb(40, 128, 128, 128)), new Rect(bounds.Width - 5, trackTop, 3, height));
             context.FillRectangle(accent, new Rect(bounds.Width - 5, barY, 3, barHeight));
         }
     }
 
-    // Obrazok pozadia vyplni cely canvas so zachovanim pomeru stran, vycentrovany.
+    // The background picture fills the whole canvas, keeping its aspect ratio, centred.
     private static void DrawBackground(DrawingContext context, Rect bounds, ThemeColors colors)
     {
         if (Pictures.Get(colors.BackgroundImage) is not { } source)

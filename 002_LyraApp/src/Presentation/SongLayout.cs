@@ -8,37 +8,38 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Media.TextFormatting;
 using Lyra.Core.Markup;
+using Lyra.Core.Model;
 
 namespace Lyra.App.Presentation;
 
-/// <summary>Radok piesne v logickych jednotkach: textovy layout alebo obrazok.</summary>
+/// <summary>A song line in logical units: a text layout or a picture.</summary>
 public sealed record LaidOutLine(DocLine Source, TextLayout? Layout, double Top, double Height, double Left, bool Refrain,
     Bitmap? Picture = null, Rect PictureRect = default);
 
 public sealed class SongLayout
 {
-    /// <summary>Logicka sirka canvasu.</summary>
+    /// <summary>Logical width of the canvas.</summary>
     public required double Width { get; init; }
-    /// <summary>Logicka vyska: 1080 jednotiek.</summary>
-    public double Height => 1080;
+    /// <summary>Logical height: 1080 units.</summary>
+    public double Height => Theme.ReferenceHeight;
     /// <summary>
     /// SongCanvas treats a band of zero height as having no title.
     /// </summary>
     public required Rect TitleBand { get; init; }
     public required Rect TextArea { get; init; }
     public required IReadOnlyList<LaidOutLine> Lines { get; init; }
-    /// <summary>Kotvy slajdov s ich poziciou.</summary>
+    /// <summary>The slide's anchors with their positions.</summary>
     public required IReadOnlyList<(Anchor Anchor, double Position)> Anchors { get; init; }
-    /// <summary>Vyska textu piesne.</summary>
+    /// <summary>Height of the song text.</summary>
     public required double ContentHeight { get; init; }
     public TextLayout? Title { get; init; }
     /// <summary>
     /// The number is laid out separately from Title and is drawn before it.
     /// </summary>
     public TextLayout? Number { get; init; }
-    /// <summary>Maximalny offset.</summary>
+    /// <summary>Largest offset.</summary>
     public double MaxOffset => System.Math.Max(0, ContentHeight - LineStep * 2);
-    /// <summary>Vyska jedneho riadku.</summary>
+    /// <summary>Height of one line.</summary>
     public required double LineStep { get; init; }
 
     /// <summary>

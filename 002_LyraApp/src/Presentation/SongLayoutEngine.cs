@@ -73,7 +73,7 @@ public static class SongLayoutEngine
     private static SongLayout Build(Song song, int slideIndex, Theme theme, ColorMode mode, double aspect)
     {
         var colors = theme.Colors(mode);
-        var width = 1080 * aspect;
+        var width = Theme.ReferenceHeight * aspect;
         var sideMargin = width * SideMargin;
 
         // Title band. With the setting off it collapses to zero, so the text takes the whole area.
@@ -89,7 +89,7 @@ public static class SongLayoutEngine
             var numberWidth = 0.0;
             if (theme.TitleMode == TitleMode.NumberAndTitle)
             {
-                var digits = (song.Number).ToString();
+                var digits = song.Number.ToString();
                 number = Simple(digits, new Typeface(family, weight: FontWeight.SemiBold, stretch: FontStretch.Normal), size, titleBrush, double.PositiveInfinity);
                 // One font size is added after the number as a gap, and the title's width budget
                 // shrinks by that total.
@@ -102,11 +102,11 @@ public static class SongLayoutEngine
         // With an 84 px band, the text starts at 138 and the area is 1080 − 138 − 40 = 902 px
         // tall.
         var top = band.Height + TopPadding;
-        var area = new Rect(sideMargin, top, width - 2 * sideMargin, 1080 - top - BottomPadding);
+        var area = new Rect(sideMargin, top, width - 2 * sideMargin, Theme.ReferenceHeight - top - BottomPadding);
 
-        var family2 = FontOf(theme.FontFamily);
-        var size2 = theme.FontSize;
-        var lineStep = size2 * theme.LineHeight;
+        var textFamily = FontOf(theme.FontFamily);
+        var textSize = theme.FontSize;
+        var lineStep = textSize * theme.LineHeight;
         var doc = SongDocument.Parse(song.Text);
         // An out-of-range slide index snaps to the first or last slide, and a song with no slides
         // gives an empty slide.
@@ -116,46 +116,46 @@ public static class SongLayoutEngine
         var anchors = new List<(Anchor, double)>();
         // One refrain indent shared by the whole page.
         var refrainIndent = theme.RefrainStyle is RefrainStyle.AccentBar or RefrainStyle.BoldAndBar
-            ? size2 * 0.6
+            ? textSize * 0.6
             : 0.0;
 
-        var top2 = 0.0;
+        var lineTop = 0.0;
         for (var i = 0; i < current.Lines.Count; i++)
         {
             var line = current.Lines[i];
             // An anchor stores the running offset before its line is added, which is the top of
             // that line within the text area.
             foreach (var anchor in current.Anchors.Where(a => a.LineIndex == i))
-                anchors.Add((anchor, top2));
+                anchors.Add((anchor, lineTop));
 
             // A picture line is a line like any other: it is laid out into the same flow, and
             // its height is part of ContentHeight.
             if (line.Image is { } picture)
             {
-                var laidPicture = PictureLine(line, picture, area, lineStep, top2);
+                var laidPicture = PictureLine(line, picture, area, lineStep, lineTop);
                 laid.Add(laidPicture);
-                top2 += laidPicture.Height;
+                lineTop += laidPicture.Height;
                 continue;
             }
             if (line.IsBlank)
             {
                 // A blank line takes 0.6 of a line step and has no text layout.
-                laid.Add(new LaidOutLine(line, null, top2, lineStep * 0.6, 0, false, null, default));
-                top2 += lineStep * 0.6;
+                laid.Add(new LaidOutLine(line, null, lineTop, lineStep * 0.6, 0, false, null, default));
+                lineTop += lineStep * 0.6;
                 continue;
             }
-            var bold = line.Has(RunStyle.Refrain);
+            var refrain = line.Has(RunStyle.Refrain);
             var aside = line.Has(RunStyle.Aside);
-            var indent = line.Indent * size2 + (bold ? refrainIndent : 0);
+            var indent = line.Indent * textSize + (refrain ? refrainIndent : 0);
             // The wrap width never drops below four font sizes, so a deep indent cannot squeeze
             // the text to nothing.
-            var wrap = Math.Max(size2 * 4, area.Width - indent);
-            var layout = BuildLine(line, theme, colors, family2, size2, wrap);
+            var wrap = Math.Max(textSize * 4, area.Width - indent);
+            var layout = BuildLine(line, theme, colors, textFamily, textSize, wrap);
             // A line is never shorter than one line step, or the scaled step when it contains an
             // aside, even when its text layout is shorter.
             var height = Math.Max(layout.Height, aside ? lineStep * theme.AsideScale : lineStep);
-            laid.Add(new LaidOutLine(line, layout, top2, height, indent, bold, null, default));
-            top2 += height;
+            laid.Add(new LaidOutLine(line, layout, lineTop, height, indent, refrain, null, default));
+            lineTop += height;
         }
 
         return new SongLayout
@@ -165,7 +165,7 @@ public static class SongLayoutEngine
             TextArea = area,
             Lines = laid,
             Anchors = anchors,
-            ContentHeight = top2,
+            ContentHeight = lineTop,
             LineStep = lineStep,
             Title = title,
             Number = number
@@ -204,7 +204,7 @@ public static class SongLayoutEngine
     {
         var text = new StringBuilder();
         var runs = new List<ValueSpan<TextRunProperties>>();
-        var refrainIsBoldItalic = theme.RefrainStyle is RefrainStyle.Bold or RefrainStyle.BoldAndBar;
+        var refrainIsBold = theme.RefrainStyle is RefrainStyle.Bold or RefrainStyle.BoldAndBar;
 
         // Anchor runs and empty runs add no text, so span offsets count only characters that are
         // actually drawn.
@@ -212,7 +212,7 @@ public static class SongLayoutEngine
         {
             var aside = run.Style.HasFlag(RunStyle.Aside);
             // An aside never takes the refrain's bold.
-            var bold = run.Style.HasFlag(RunStyle.Bold) || run.Style.HasFlag(RunStyle.Refrain) && refrainIsBoldItalic && !aside;
+            var bold = run.Style.HasFlag(RunStyle.Bold) || run.Style.HasFlag(RunStyle.Refrain) && refrainIsBold && !aside;
             var italic = run.Style.HasFlag(RunStyle.Italic) || aside;
             var typeface = new Typeface(family,
                 italic ? FontStyle.Italic : FontStyle.Normal,

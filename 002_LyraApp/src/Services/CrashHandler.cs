@@ -118,11 +118,11 @@ public static class CrashHandler
         try
         {
             if (!System.IO.File.Exists(pending)) return null;
-            var rel = System.IO.File.ReadAllText(pending).Trim();
+            var reportPath = System.IO.File.ReadAllText(pending).Trim();
             // The marker is deleted before the report is checked, so a marker whose report has
             // gone yields null once and is then removed.
             System.IO.File.Delete(pending);
-            return System.IO.File.Exists(rel) ? rel : null;
+            return System.IO.File.Exists(reportPath) ? reportPath : null;
         }
         catch (System.IO.IOException) { return null; }
     }

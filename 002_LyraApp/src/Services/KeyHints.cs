@@ -115,10 +115,10 @@ public sealed class KeyHints : System.ComponentModel.INotifyPropertyChanged
         // added at once.
         if (e.OldValue is null && e.NewValue is not null)
         {
-            control.AttachedToVisualTree += (_, _) => AttachedToVisualTree(control);
+            control.AttachedToVisualTree += (_, _) => OnAttachedToVisualTree(control);
             control.DetachedFromVisualTree += (_, _) => OnDetachedFromVisualTree(control);
             if (TopLevel.GetTopLevel(control) is not null)
-                AttachedToVisualTree(control);
+                OnAttachedToVisualTree(control);
         }
 
         // An existing hint takes the new keys text; with no adorner yet, nothing further happens
@@ -127,7 +127,7 @@ public sealed class KeyHints : System.ComponentModel.INotifyPropertyChanged
             hint.Keys = e.NewValue as string;
     }
 
-    private static void AttachedToVisualTree(Control control)
+    private static void OnAttachedToVisualTree(Control control)
     {
         // Keeps a single adorner per control when attach runs again.
         if (AdornerLayer.GetAdorner(control) is not null) return;
@@ -173,7 +173,7 @@ public sealed class KeyHints : System.ComponentModel.INotifyPropertyChanged
         if (hint.Tag is System.ComponentModel.PropertyChangedEventHandler onChanged)
         {
             Instance.PropertyChanged -= onChanged;
-            // With the adorner removed, a later attach passes the check in AttachedToVisualTree
+            // With the adorner removed, a later attach passes the check in OnAttachedToVisualTree
             // and builds a new hint.
             AdornerLayer.SetAdorner(control, null);
         }
