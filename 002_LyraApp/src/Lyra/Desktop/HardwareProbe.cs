@@ -102,7 +102,7 @@ namespace Lyra.Desktop
 
         private List<HardwareReading> Disks()
         {
-            var r = new List<HardwareReading>();
+            var readings = new List<HardwareReading>();
             foreach (var letter in new[] { "c", "d" })
             {
                 double? size = null, free = null;
@@ -119,12 +119,12 @@ namespace Lyra.Desktop
                     }
                 }
                 catch { }
-                r.Add(Number("disk." + letter + ".free", free, letter.ToUpperInvariant() + ": is not readable"));
+                readings.Add(Number("disk." + letter + ".free", free, letter.ToUpperInvariant() + ": is not readable"));
                 double? usage = size != null && size.Value > 0 && free != null
                     ? (double?)(100.0 * (1.0 - free.Value / size.Value)) : null;
-                r.Add(Number("disk." + letter + ".usage", usage, letter.ToUpperInvariant() + ": is not readable"));
+                readings.Add(Number("disk." + letter + ".usage", usage, letter.ToUpperInvariant() + ": is not readable"));
             }
-            return r;
+            return readings;
         }
 
         private static readonly string[] GpuIds = { "gpu.util", "gpu.vram_used", "gpu.vram_total", "gpu.temp" };

@@ -93,10 +93,10 @@ public sealed class MainForm : Forms.Form {
     bar.Controls.Add(Btn("Pull memories now", async (_, _) => await PullAsync(manual: true)));
     bar.Controls.Add(Btn("Bridge connection…", (_, _) => ShowBridgeDialog()));
     bar.Controls.Add(Btn("Check for update", async (_, _) => await CheckUpdateAsync()));
-    var path = new Forms.Label { Text = $"v1.3.0 · 2026.11.17-hardware-share-1 · program {AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\')} · home {settings.DataHome}", ForeColor = Muted, Dock = Forms.DockStyle.Fill, AutoEllipsis = true, TextAlign = Drawing.ContentAlignment.MiddleLeft };
-    new Forms.ToolTip().SetToolTip(path, path.Text);
+    var pathLabel = new Forms.Label { Text = $"v1.3.0 · 2026.11.17-hardware-share-1 · program {AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\')} · home {settings.DataHome}", ForeColor = Muted, Dock = Forms.DockStyle.Fill, AutoEllipsis = true, TextAlign = Drawing.ContentAlignment.MiddleLeft };
+    new Forms.ToolTip().SetToolTip(pathLabel, pathLabel.Text);
     shell.Controls.Add(bar, 0, 0);
-    shell.Controls.Add(path, 0, 1);
+    shell.Controls.Add(pathLabel, 0, 1);
   }
   private Forms.Button Btn(string t, EventHandler h) { var b = new Forms.Button { Text = t, AutoSize = true, FlatStyle = Forms.FlatStyle.Flat, ForeColor = Drawing.Color.White, BackColor = Bg, Margin = new Forms.Padding(4, 0, 4, 0), FlatAppearance = { BorderColor = Teal } }; b.Click += h; return b; }
 
@@ -188,9 +188,9 @@ public sealed class MainForm : Forms.Form {
     var everyRow = new Forms.FlowLayoutPanel { AutoSize = true, WrapContents = false };
     everyRow.Controls.Add(new Forms.Label { Text = "Every", ForeColor = Muted, AutoSize = true, Margin = new Forms.Padding(0, 8, 4, 0) });
     everyRow.Controls.Add(shareEvery);
-    Forms.Button now = new() { Text = "Send hardware status now", AutoSize = true, ForeColor = Drawing.Color.White, FlatStyle = Forms.FlatStyle.Flat };
-    now.Click += async (_, _) => await ShareHardwareAsync(fromTimer: false);
-    everyRow.Controls.Add(now);
+    Forms.Button shareNowBtn = new() { Text = "Send hardware status now", AutoSize = true, ForeColor = Drawing.Color.White, FlatStyle = Forms.FlatStyle.Flat };
+    shareNowBtn.Click += async (_, _) => await ShareHardwareAsync(fromTimer: false);
+    everyRow.Controls.Add(shareNowBtn);
     side.Controls.Add(everyRow);
     side.Controls.Add(shareState);
 
@@ -199,11 +199,11 @@ public sealed class MainForm : Forms.Form {
     side.Controls.Add(new Forms.Label { Text = "Sealed vault (this computer only)", ForeColor = Teal, Font = new Drawing.Font("Segoe UI", 11f, Drawing.FontStyle.Bold), AutoSize = true, Margin = new Forms.Padding(0, 10, 0, 4) });
     side.Controls.Add(new Forms.Label { Text = "Encrypt a copy of the local chat history with a passphrase only you know. The readable copy is never removed without asking.", ForeColor = Muted, MaximumSize = new Drawing.Size(440, 0), AutoSize = true });
     var vaultRow = new Forms.FlowLayoutPanel { AutoSize = true };
-    Forms.Button sv = new() { Text = "Seal local chat…", AutoSize = true, ForeColor = Drawing.Color.White, FlatStyle = Forms.FlatStyle.Flat };
-    sv.Click += (_, _) => SealLocalChat();
-    Forms.Button op = new() { Text = "Open sealed chat…", AutoSize = true, ForeColor = Drawing.Color.White, FlatStyle = Forms.FlatStyle.Flat };
-    op.Click += (_, _) => OpenSealedChat();
-    vaultRow.Controls.Add(sv); vaultRow.Controls.Add(op);
+    Forms.Button sealBtn = new() { Text = "Seal local chat…", AutoSize = true, ForeColor = Drawing.Color.White, FlatStyle = Forms.FlatStyle.Flat };
+    sealBtn.Click += (_, _) => SealLocalChat();
+    Forms.Button openBtn = new() { Text = "Open sealed chat…", AutoSize = true, ForeColor = Drawing.Color.White, FlatStyle = Forms.FlatStyle.Flat };
+    openBtn.Click += (_, _) => OpenSealedChat();
+    vaultRow.Controls.Add(sealBtn); vaultRow.Controls.Add(openBtn);
     side.Controls.Add(vaultRow);
 
     grid.Controls.Add(main, 0, 0);
@@ -254,12 +254,12 @@ public sealed class MainForm : Forms.Form {
     sharingNow = true;
     try {
       var readings = await Task.Run(() => probe.Collect());
-      var json = HardwareShare.BuildPayload(readings, device: "dell-7760-windows");
+      var json = HardwareShare.BuildPayload(readings, device: HardwareShare.DeviceLabel);
       using var http = new NetHttp.HttpClient(new NetHttp.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
       http.DefaultRequestHeaders.UserAgent.ParseAdd("Lyra-Desktop/1.3.0");
-      http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", secret);
+      http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", secret);
       shareState.Text = "Reading hardware (read-only)…";
-      var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json"));
+      var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new StringContent(json, Encoding.UTF8, "application/json"));
       if (resp.StatusCode == System.Net.HttpStatusCode.OK) {
         lastShareUtc = DateTime.UtcNow;
         shareTimer.Stop(); ApplyShareSchedule(); // the next scheduled share counts from this one
@@ -282,14 +282,14 @@ public sealed class MainForm : Forms.Form {
     switch (command.Name) {
       case "speak": Speak(command.Text!); break;
       case "stop-voice": synth.SpeakAsyncCancelAll(); break;
-      case "status": web.CoreWebView2.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize(new { ok = true, version = "1.3.0" })); break;
+      case "status": web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new { ok = true, version = "1.3.0" })); break;
     }
   }
 
   private void LoadVoices() {
     var installed = synth.GetInstalledVoices().Where(v => v.Enabled).Select(v => new InstalledVoice(v.VoiceInfo.Name, v.VoiceInfo.Gender.ToString())).ToList();
     voices.Items.Clear();
-    foreach (var i in installed) voices.Items.Add(i.Name);
+    foreach (var voice in installed) voices.Items.Add(voice.Name);
     var pick = VoicePicker.Pick(installed, settings.Voice);
     if (pick is not null) voices.SelectedItem = pick;
     voices.SelectedIndexChanged += (_, _) => { settings.Voice = voices.SelectedItem as string; settings.Save(); };
@@ -352,7 +352,7 @@ public sealed class MainForm : Forms.Form {
       messages.Add(new { role = "user", content = outgoing });
       transcript.AppendText($"Alrolio: {text}{(pending.Count > 0 ? $"  [+{pending.Count} file(s)]" : "")}\r\n\r\nLyra ({model}): ");
       var body = new { model, messages, stream = true };
-      var json = System.Text.Json.JsonSerializer.Serialize(body);
+      var json = JsonSerializer.Serialize(body);
       using var req = new NetHttp.HttpRequestMessage(NetHttp.HttpMethod.Post, OllamaEndpoint.Build("/api/chat")) { Content = new NetHttp.StringContent(json, Encoding.UTF8, "application/json") };
       using var res = await http.SendAsync(req, NetHttp.HttpCompletionOption.ResponseHeadersRead);
       res.EnsureSuccessStatusCode();
@@ -362,7 +362,7 @@ public sealed class MainForm : Forms.Form {
       string? lineRaw;
       while ((lineRaw = await sr.ReadLineAsync()) != null) {
         if (lineRaw.Length == 0) continue;
-        using var doc = System.Text.Json.JsonDocument.Parse(lineRaw);
+        using var doc = JsonDocument.Parse(lineRaw);
         if (doc.RootElement.TryGetProperty("message", out var msg) && msg.TryGetProperty("content", out var c)) { var part = c.GetString(); reply.Append(part); transcript.AppendText(part); }
       }
       transcript.AppendText("\r\n\r\n");
@@ -396,7 +396,7 @@ public sealed class MainForm : Forms.Form {
       // a stop in the middle still keeps what came down safely.
       var offset = 0; int received = 0, added = 0, unchanged = 0, quarantined = 0, suppressed = 0, skippedRef = 0, provUnknown = 0; string note = ""; int pages = 0;
       while (pages < 500) {
-        var body = System.Text.Json.JsonSerializer.Serialize(new { action = "pull_all", offset });
+        var body = JsonSerializer.Serialize(new { action = "pull_all", offset });
         var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new NetHttp.StringContent(body, Encoding.UTF8, "application/json"));
         if (resp.StatusCode != System.Net.HttpStatusCode.OK) { LogSync(pages == 0 ? $"Not pulled: bridge answered {(int)resp.StatusCode}. Nothing changed. Credential not shown." : $"Stopped after {received} records: bridge answered {(int)resp.StatusCode}. Everything already saved is kept."); if (pages == 0) return; break; }
         var text = await resp.Content.ReadAsStringAsync();
@@ -406,15 +406,15 @@ public sealed class MainForm : Forms.Form {
         quarantined += result.Quarantined; suppressed += result.Suppressed; skippedRef += result.SkippedReflections;
         provUnknown += result.ProvenanceAssumed;
         note = result.Note;
-        using var doc = System.Text.Json.JsonDocument.Parse(text);
-        if (!doc.RootElement.TryGetProperty("done", out var doneEl) || doneEl.ValueKind != System.Text.Json.JsonValueKind.False ||
+        using var doc = JsonDocument.Parse(text);
+        if (!doc.RootElement.TryGetProperty("done", out var doneEl) || doneEl.ValueKind != JsonValueKind.False ||
             !doc.RootElement.TryGetProperty("next_offset", out var nextEl) || nextEl.GetInt32() <= offset) break;
         offset = nextEl.GetInt32();
         LogSync($"…{received} so far");
         pages++;
       }
-      var ret = new PullReport(received, added, unchanged, quarantined, skippedRef, provUnknown, suppressed, note + $" Local mirror now holds {mirror.Load().Count} memories.");
-      LogSync($"{DateTime.Now:t} received {ret.Received}: +{ret.Added} new, {ret.Unchanged} unchanged, {ret.Quarantined} quarantined (changed, kept original), {ret.Suppressed} forgotten-locally, {ret.SkippedReflections} reflections skipped, {ret.ProvenanceAssumed} labelled 'inferred' (no provenance sent).\r\n{ret.Note}");
+      var report = new PullReport(received, added, unchanged, quarantined, skippedRef, provUnknown, suppressed, note + $" Local mirror now holds {mirror.Load().Count} memories.");
+      LogSync($"{DateTime.Now:t} received {report.Received}: +{report.Added} new, {report.Unchanged} unchanged, {report.Quarantined} quarantined (changed, kept original), {report.Suppressed} forgotten-locally, {report.SkippedReflections} reflections skipped, {report.ProvenanceAssumed} labelled 'inferred' (no provenance sent).\r\n{report.Note}");
     } catch (Exception e) { LogSync("Not pulled: " + e.GetType().Name + ". Nothing changed. Credential not shown."); }
   }
 
@@ -422,7 +422,7 @@ public sealed class MainForm : Forms.Form {
   private async Task CheckUpdateAsync() {
     try {
       var manifestBytes = await http.GetByteArrayAsync(settings.Sanctuary + "downloads/lyra-release.json");
-      var sigBytes = System.Convert.FromBase64String((await http.GetStringAsync(settings.Sanctuary + "downloads/lyra-release.json.sig")).Trim());
+      var sigBytes = Convert.FromBase64String((await http.GetStringAsync(settings.Sanctuary + "downloads/lyra-release.json.sig")).Trim());
       var info = ReleaseManifest.Verify(manifestBytes, sigBytes);
       if (ReleaseManifest.CompareVersions(info.Version, "1.3.0") <= 0) { Forms.MessageBox.Show("Lyra is up to date (v1.3.0).", "Update"); return; }
       if (Forms.MessageBox.Show($"Signed update v{info.Version} ({info.Channel}) is available.\n\n{info.Notes}\n\nDownload, verify and open its installer? Your current version stays installed for rollback, and D:\\Lyra is not touched.", "Update", Forms.MessageBoxButtons.YesNo) != Forms.DialogResult.Yes) return;
@@ -444,8 +444,8 @@ public sealed class MainForm : Forms.Form {
     var row = new Forms.FlowLayoutPanel { Dock = Forms.DockStyle.Bottom, Height = 44, Padding = new Forms.Padding(10, 6, 10, 6) };
     Forms.Button save = DialogBtn("Save"), test = DialogBtn("Test connection"), removeStored = DialogBtn("Remove stored");
     save.Click += (_, _) => {
-      var v = CredentialStore.Validate(box.Text);
-      if (v != null) { state.Text = v; return; }
+      var problem = CredentialStore.Validate(box.Text);
+      if (problem != null) { state.Text = problem; return; }
       try { creds.Save(box.Text); box.Clear(); state.Text = "Saved, protected for this Windows user. It will not be shown again."; }
       catch (Exception ex) { state.Text = "Not saved: " + ex.Message; }
     };
@@ -457,8 +457,8 @@ public sealed class MainForm : Forms.Form {
         using var http = new NetHttp.HttpClient(new NetHttp.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Lyra-Desktop/1.3.0");
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", candidate);
-        var r = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new NetHttp.StringContent("{\"action\":\"ping\"}", Encoding.UTF8, "application/json"));
-        state.Text = r.StatusCode == System.Net.HttpStatusCode.OK ? "Connected — the bridge answered. Credential not shown." : $"The bridge answered {(int)r.StatusCode}. Check the credential and try again.";
+        var resp = await http.PostAsync(settings.Sanctuary + "api/public/dell-sync", new NetHttp.StringContent("{\"action\":\"ping\"}", Encoding.UTF8, "application/json"));
+        state.Text = resp.StatusCode == System.Net.HttpStatusCode.OK ? "Connected — the bridge answered. Credential not shown." : $"The bridge answered {(int)resp.StatusCode}. Check the credential and try again.";
       } catch (Exception ex) { state.Text = "Could not reach the bridge: " + ex.GetType().Name; }
     };
     removeStored.Click += (_, _) => { creds.Clear(); state.Text = "Stored credential removed. The environment variable, if set, still applies."; };
